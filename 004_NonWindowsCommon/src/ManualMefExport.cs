@@ -32,15 +32,15 @@ namespace NonWindowsCommon {
         {
             Instance = instance;
 
-            // Part metadata gives the type identity and creation policy; the export definition
-            // itself carries none.
+            // Part metadata and the export definition both carry the type identity and creation
+            // policy, so imports of the contract type match the export.
             Dictionary<string, object> metaDict = new Dictionary<string, object>()
             {
                 {"ExportTypeIdentity", contractType.FullName },
                 {typeof(CreationPolicy).FullName, creationPolicy}
             };
 
-            ExportDefinition exportDef = new ExportDefinition(contractType.FullName, null);
+            ExportDefinition exportDef = new ExportDefinition(contractType.FullName, metaDict);
 
             ExportsList = new List<ExportDefinition>() { exportDef };
             ImportsList = new List<ImportDefinition>(); // Empty list since not importing anything

@@ -30,8 +30,8 @@ namespace NonWindowsCommon
 
             foreach (string PossibleDll in System.IO.Directory.GetFiles(Path, IncludeMask))
             {
-                // Keep only the part after the last backslash so masks test the bare file name.
-                string second = (PossibleDll.IndexOf(@"\") != -1) ? PossibleDll.Substring(PossibleDll.LastIndexOf(@"\") + 1) : PossibleDll;
+                // Keep only the part after the last directory separator so masks test the bare file name.
+                string second = (PossibleDll.IndexOf(System.IO.Path.DirectorySeparatorChar) != -1) ? PossibleDll.Substring(PossibleDll.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1) : PossibleDll;
 
                 if (IsExcluded(second) == false)
                 {

@@ -1,0 +1,9 @@
+namespace Common.Interfaces
+{
+    /// <summary>
+    /// A file opened through IFileManager.
+    /// </summary>
+    public interface IFileHandle
+    {
+    }
+}
