@@ -1,0 +1,5 @@
+namespace FusionClient.DataService {
+    /// <remarks>Arguments of QueryCompletedEventHandler.</remarks>
+    public class QueryCompletedEventArgs : System.EventArgs {
+    }
+}
