@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Hashing;
 using System.Linq;
@@ -138,6 +139,20 @@ namespace Tests.PrivoVik
 
             var data = Assert.Throws<FaultException<UpdateFault>>(() => Data.Query("forged", "{\"Firmware\":1203}"));
             Assert.Equal("Query failed on remote: Token refused", data.Reason.ToString());
+        }
+    }
+
+    public class ExampleTests : IClassFixture<UpdateServerFixture>
+    {
+        [Fact]
+        public void TheExamplePrintsWhatTheServerComputed()
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrivoVikExample.exe");
+            var example = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" 3001 12.01 5.01 PN-100") { UseShellExecute = false, RedirectStandardOutput = true });
+            string output = example.StandardOutput.ReadToEnd();
+            example.WaitForExit();
+            Assert.Contains("Firmware target 1203, file firmware-1203.bin: Firmware 12.03: faster start-up", output);
+            Assert.Contains("Calibration target 507, file calibration-507.bin: Calibration 5.07 for PN-100", output);
         }
     }
 
