@@ -1486,7 +1486,7 @@ namespace USBAssembly
         {
             lock (locker)
             {
-                int resetStatus = SLSNETAPI.SLS_ResetDevice(StringToHandle(sSerialNumberOrDescription));
+                int resetStatus = (int)SLSNETAPI.SLS_ResetDevice(StringToHandle(sSerialNumberOrDescription));
             }
         }
 

@@ -1,0 +1,46 @@
+using System;
+
+namespace ProteusCommand
+{
+    public enum ProteusCmdError
+    {
+        INVALID_COMMAND = 1,
+        INVALID_RECOVERY_MODE_COMMAND,
+        /// <summary>
+        /// The device answered busy.
+        /// </summary>
+        USB_NOT_AVAILABLE,
+        COMMAND_RETRIEVE_ERROR,
+    }
+
+    /// <summary>
+    /// The updater's names for ProteusCmdError values.
+    /// </summary>
+    public static class Error
+    {
+        public const ProteusCmdError DEVICE_IS_BUSY = ProteusCmdError.USB_NOT_AVAILABLE;
+    }
+
+    public enum ProteusCmdErrorCategory
+    {
+        COMMAND = 1,
+        CommanddError = COMMAND,
+    }
+
+    /// <summary>
+    /// A command the device refused or answered wrongly.
+    /// </summary>
+    public class ProteusCmdException : Exception
+    {
+        public ProteusCmdException(ProteusCmdError error, ProteusCmdErrorCategory category, string message)
+            : base(message)
+        {
+            Error = error;
+            Category = category;
+        }
+
+        public ProteusCmdError Error { get; private set; }
+
+        public ProteusCmdErrorCategory Category { get; private set; }
+    }
+}
