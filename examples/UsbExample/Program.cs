@@ -32,10 +32,18 @@ namespace UsbExample
                 }
 
                 bool bySerial = usb.Devices.Any(d => d.SerialNumber == device);
-                if (!(bySerial ? usb.OpenUSBDeviceBySerialNumber(device) : usb.OpenUSBDeviceByDescription(device)))
+                if (!bySerial && !usb.Devices.Any(d => d.Description == device))
                 {
-                    Console.WriteLine("Cannot open " + device);
+                    Console.WriteLine("No device " + device);
                     return 1;
+                }
+                if (bySerial)
+                {
+                    usb.OpenUSBDeviceBySerialNumber(device);
+                }
+                else
+                {
+                    usb.OpenUSBDeviceByDescription(device);
                 }
 
                 try

@@ -53,7 +53,8 @@ static char dev_path[4096];
 static unsigned char *queue;
 static size_t qlen, qcap;
 static struct { int active, fault; uint8_t area; uint32_t addr, len, got, next; } xf;
-static int handles[64];
+#define MAXHANDLES 1024
+static int handles[MAXHANDLES];
 
 /* The device file, line by line, so that writing a key keeps the rest as it was. */
 #define MAXLINES 64
@@ -324,7 +325,7 @@ static int take(void *h, int consume)
     return 1;
 }
 
-uint32_t WaitForMultipleObjects(int count, void **handles, int waitAll, uint32_t ms)
+uint32_t WaitForMultipleObjects(int count, void **objects, int waitAll, uint32_t ms)
 {
     struct timespec end;
     uint32_t result = WAIT_TIMEOUT;
@@ -334,17 +335,17 @@ uint32_t WaitForMultipleObjects(int count, void **handles, int waitAll, uint32_t
     if (end.tv_nsec >= 1000000000L) { end.tv_sec++; end.tv_nsec -= 1000000000L; }
     pthread_mutex_lock(&mu);
     for (int i = 0; i < count; i++)
-        if (!handles[i] || (size_t)handles[i] > nevents) {
+        if (!objects[i] || (size_t)objects[i] > nevents) {
             pthread_mutex_unlock(&mu);
             errno = ERROR_INVALID_HANDLE;
             return WAIT_FAILED;
         }
     for (;;) {
         int ready = 0;
-        for (int i = 0; i < count; i++) ready += take(handles[i], 0);
+        for (int i = 0; i < count; i++) ready += take(objects[i], 0);
         if (waitAll ? ready == count : ready > 0) {
             for (int i = 0; i < count; i++)
-                if (take(handles[i], 1) && !waitAll) { result = i; break; }
+                if (take(objects[i], 1) && !waitAll) { result = i; break; }
             if (waitAll) result = 0;
             break;
         }
@@ -359,7 +360,7 @@ int WaitForSingleObject(void *handle, uint32_t ms) { return WaitForMultipleObjec
 
 /* ---- SLSUSB ---- */
 
-static int valid(int h) { return h > 0 && h < 64 && handles[h]; }
+static int valid(int h) { return h > 0 && h < MAXHANDLES && handles[h]; }
 
 /* Ends a transfer of n bytes: a plain call returns TRUE with the count; an overlapped one
    reports it in the OVERLAPPED, sets its event and returns FALSE with ERROR_IO_PENDING, as a
@@ -410,7 +411,7 @@ int SLS_W32_CreateFile(const char *name, int access, int share, void *security, 
     pthread_mutex_lock(&mu);
     if (!present() || (strcmp(name, get("usb_serial")) && strcmp(name, get("description"))))
         return leave(-1, ERROR_FILE_NOT_FOUND);
-    for (int h = 1; h < 64; h++)
+    for (int h = 1; h < MAXHANDLES; h++)
         if (!handles[h]) {
             handles[h] = 1;
             return leave(h, 0);
