@@ -20,7 +20,14 @@ namespace Tests.PrivoVik
         public string DataFolder { get; private set; }
         readonly Process Server;
 
-        public UpdateServerFixture()
+        public UpdateServerFixture() : this(null)
+        {
+        }
+
+        /// <summary>
+        /// prepare may change the copied data folder before the server starts.
+        /// </summary>
+        protected UpdateServerFixture(Action<string> prepare)
         {
             DataFolder = Path.Combine(Path.GetTempPath(), "updateserver-" + Guid.NewGuid().ToString("N"));
             string source = Path.Combine(Bin, "UpdateServerData");
@@ -30,6 +37,8 @@ namespace Tests.PrivoVik
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }
+            if (prepare != null)
+                prepare(DataFolder);
 
             Server = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\"", Path.Combine(Bin, "UpdateServer.exe"), Port, DataFolder))
             {

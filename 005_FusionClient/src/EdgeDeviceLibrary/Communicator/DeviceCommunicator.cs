@@ -59,6 +59,7 @@ namespace EdgeDeviceLibrary.Communicator
         {
             if (Serial != null)
                 Usb.CloseUSBDevice(Serial, CommandTimeout);
+            Serial = null;
             Usb.Dispose();
         }
 
