@@ -459,25 +459,12 @@ int SLS_W32_CancelIo(int h)
     return 1;
 }
 
-int SLS_W32_CancelIoBySerial(const char *serial)
-{
-    pthread_mutex_lock(&mu);
-    return leave(present() && !strcmp(serial, get("usb_serial")), ERROR_FILE_NOT_FOUND);
-}
-
 int SLS_W32_CloseHandle(int h)
 {
     pthread_mutex_lock(&mu);
     if (!valid(h)) return leave(0, ERROR_INVALID_HANDLE);
     handles[h] = 0;
     return leave(1, 0);
-}
-
-uint32_t SLS_W32_EPPacketSize(int h, uint32_t *inSize, uint32_t *outSize)
-{
-    if (!valid(h)) return SLS_INVALID_HANDLE;
-    *inSize = *outSize = PKT;
-    return SLS_OK;
 }
 
 /* A USB reset: the device drops the replies not yet read and any write under way. */

@@ -80,11 +80,8 @@ namespace EdgeDeviceLibrary
                 byte[] data = ms.ToArray();
                 if (IncludeHashVerification && unchecked((int)Crc32.HashToUInt32(data)) != file.Checksum)
                     throw new InvalidDataException("The download of " + RemoteFileName + " is damaged: its checksum does not match the server's");
-                if (LocalSaveFolder != null)
-                {
-                    Directory.CreateDirectory(LocalSaveFolder);
-                    File.WriteAllBytes(Path.Combine(LocalSaveFolder, RemoteFileName), data);
-                }
+                Directory.CreateDirectory(LocalSaveFolder);
+                File.WriteAllBytes(Path.Combine(LocalSaveFolder, RemoteFileName), data);
                 ms.Position = 0;
             }
         }
