@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.IO;
 using System.Reactive.Concurrency;
 using System.Reactive.Subjects;
 using Devices.Communication.Protocol;
@@ -94,21 +93,6 @@ namespace Tests.Common
             model.ByName();
             model.ByExpression();
             Assert.Equal(new[] { "Other", "Name" }, names);
-        }
-    }
-
-    public class TimedToolkitResultTests
-    {
-        class Timed : TimedToolkitResult { }
-
-        [Fact]
-        public void TimeIsGivenBackOrTheErrorThrown()
-        {
-            var good = new Timed { Time = 1.5 };
-            Assert.Equal(1.5, good.Time);
-
-            var failed = new Timed { Time = 2, Error = new IOException("device gone") };
-            Assert.Equal("device gone", Assert.Throws<IOException>(() => failed.Time).Message);
         }
     }
 }

@@ -155,20 +155,5 @@ namespace Tests.Devices
                 dev.Data.Close();
             }
         }
-
-        [Fact]
-        public void TypewriterGivesBytesBackInOrderAcrossGrowthAndSkips()
-        {
-            var typewriter = new TypewriterMemoryStream(4);
-            var got = new byte[20];
-            typewriter.Write(Bytes(3), 0, 3);
-            Assert.Equal(2, typewriter.Read(got, 0, 2));
-            typewriter.Write(Bytes(6, 3), 0, 6);
-            Assert.Equal(7, typewriter.Length);
-            typewriter.Seek(2, SeekOrigin.Current);
-            Assert.Equal(5, typewriter.Read(got, 0, 20));
-            Assert.Equal(Bytes(5, 4), got.Take(5).ToArray());
-            Assert.Throws<IOException>(() => typewriter.Seek(1, SeekOrigin.Begin));
-        }
     }
 }

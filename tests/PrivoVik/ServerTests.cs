@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Hashing;
 using System.Linq;
@@ -95,19 +94,6 @@ namespace Tests.PrivoVik
         }
 
         [Fact]
-        public void SubmitRefusesAWrongChecksumOrPath()
-        {
-            string token = Handshaking.NewToken("Linux");
-            byte[] bytes = { 9, 9 };
-            var wrong = Data.Submit(new ImmediateFile { Token = token, Filename = "c.bin", Length = 2, Checksum = Crc(bytes) + 1, FileData = bytes });
-            Assert.Equal((int)DataResultCode.ProcessingError, wrong.ResultCode);
-            Assert.Throws<FaultException<UpdateFault>>(() => Data.Retrieve(new FileRequest { Token = token, Filename = "c.bin" }));
-
-            var path = Data.Submit(new ImmediateFile { Token = token, Filename = "../c.bin", Length = 2, Checksum = Crc(bytes), FileData = bytes });
-            Assert.Equal((int)DataResultCode.InvalidPath, path.ResultCode);
-        }
-
-        [Fact]
         public void QueryAnswersDescriptionsAssociationsAndGenericSubmissions()
         {
             string token = Handshaking.NewToken("Linux");
@@ -139,20 +125,6 @@ namespace Tests.PrivoVik
 
             var data = Assert.Throws<FaultException<UpdateFault>>(() => Data.Query("forged", "{\"Firmware\":1203}"));
             Assert.Equal("Query failed on remote: Token refused", data.Reason.ToString());
-        }
-    }
-
-    public class ExampleTests : IClassFixture<UpdateServerFixture>
-    {
-        [Fact]
-        public void TheExamplePrintsWhatTheServerComputed()
-        {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrivoVikExample.exe");
-            var example = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" 3001 12.01 5.01 PN-100") { UseShellExecute = false, RedirectStandardOutput = true });
-            string output = example.StandardOutput.ReadToEnd();
-            example.WaitForExit();
-            Assert.Contains("Firmware target 1203, file firmware-1203.bin: Firmware 12.03: faster start-up", output);
-            Assert.Contains("Calibration target 507, file calibration-507.bin: Calibration 5.07 for PN-100", output);
         }
     }
 

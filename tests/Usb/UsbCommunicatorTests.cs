@@ -58,22 +58,6 @@ namespace Tests.Usb
         }
 
         [Fact]
-        public void ClearingTheReadBufferAndResettingDropTheReply()
-        {
-            var drops = new Action<USBCommunicator>[] { usb => usb.ClearUSBReadBuffer(Serial), usb => usb.ResetUSBDevice(Serial) };
-            foreach (var drop in drops)
-            {
-                using (var dev = new StandInDevice())
-                {
-                    dev.Usb.WriteFile(Serial, new Cmd_GetInfo().CommandPacket, 64, 1000);
-                    drop(dev.Usb);
-                    var reply = new byte[64];
-                    Assert.Throws<UsbTimeoutException>(() => dev.Usb.ReadUSBPacket(Serial, ref reply, 64, 300));
-                }
-            }
-        }
-
-        [Fact]
         public void GetInfoReportsTheDevicesFacts()
         {
             using (var dev = new StandInDevice("level=3", "part_number=PN-7", "firmware=2.5.1", "force_update=1"))

@@ -264,8 +264,6 @@ namespace EdgeDeviceLibrary.Communicator
                 return;
             string outcome = UpdateSucceeded == null ? "Declined" : UpdateSucceeded.Value ? "Completed" : "Cancelled";
             Connector.Update.InstallationReceipt(InstallationId, UpdateSucceeded == true, outcome, Connector.Token);
-            if (UpdateSucceeded == true && IsForceUpdateSet())
-                Issue(new Cmd_SetFlag(DeviceFlags.ForceUpdate, false));
             InstallationId = null;
         }
 
