@@ -17,27 +17,25 @@ namespace FusionClient
         static void Main()
         {
             var log = new TextLog(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FusionClient.log"));
-            Application.ThreadException += (sender, e) =>
-            {
-                log.ExceptionReport(e.Exception);
-                MessageBox.Show(e.Exception.Message, "Error");
-                Application.Exit();
-            };
-            UpdateTypeForm form;
-            try
-            {
-                DeviceConnector.Open(log);
-                form = UpdateTypeForm.Instance();
-            }
-            catch (Exception e)
+            Action<Exception> fail = e =>
             {
                 log.ExceptionReport(e);
                 MessageBox.Show(e.Message, "Error");
-                return;
+                Application.Exit();
+            };
+            Application.ThreadException += (sender, e) => fail(e.Exception);
+            try
+            {
+                DeviceConnector.Open(log);
+                // The window closes itself once its work is done. Under Mono an error in its
+                // timer leaves ShowDialog rather than reaching ThreadException.
+                UpdateTypeForm.Instance().ShowDialog();
+                DeviceConnector.Instance().Close();
             }
-            // The window closes itself once its work is done.
-            form.ShowDialog();
-            DeviceConnector.Instance().Close();
+            catch (Exception e)
+            {
+                fail(e);
+            }
         }
     }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using Common;
 using EdgeDeviceLibrary;
 using FusionClient.Forms;
 using Tests.Usb;
@@ -14,16 +13,21 @@ using Xunit;
 namespace Tests.FusionClient
 {
     /// <summary>
-    /// Runs the updater window as Program.Main does, on a window thread of its own, answering its
+    /// Runs the updater's start, Program.Main, on a window thread of its own, answering its
     /// message boxes (Yes, else OK) and closing the FinishedForm, and records what it showed.
     /// </summary>
     public class UpdaterRun
     {
         public readonly List<string> Captions = new List<string>();
+        public readonly List<string> Messages = new List<string>();
         public readonly List<string> Statuses = new List<string>();
         public string Results;
-        public Exception Error;
+        /// <summary>
+        /// What the run wrote to FusionClient.log.
+        /// </summary>
+        public string Log;
         private readonly HashSet<Form> Seen = new HashSet<Form>();
+        private static readonly FieldInfo FormInstance = typeof(UpdateTypeForm).GetField("updateTypeForm", BindingFlags.NonPublic | BindingFlags.Static);
 
         /// <summary>
         /// The stand-in device with the settings given, left closed for the updater to open.
@@ -40,7 +44,7 @@ namespace Tests.FusionClient
         /// </summary>
         public static UpdateTypeForm NewForm()
         {
-            typeof(UpdateTypeForm).GetField("updateTypeForm", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            FormInstance.SetValue(null, null);
             return UpdateTypeForm.Instance();
         }
 
@@ -55,32 +59,38 @@ namespace Tests.FusionClient
         public static UpdaterRun Start(Action<Form> onForm = null)
         {
             var run = new UpdaterRun();
+            string logFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FusionClient.log");
+            long logStart = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
+            Exception escaped = null;
             var thread = new Thread(() =>
             {
-                ThreadExceptionEventHandler onError = (s, e) => { run.Error = e.Exception; Application.Exit(); };
-                Application.ThreadException += onError;
-                var answer = new System.Windows.Forms.Timer { Interval = 100 };
+                var answer = new System.Windows.Forms.Timer { Interval = 50 };
                 answer.Tick += (s, e) => run.Answer(onForm ?? (f => { }));
                 answer.Start();
                 try
                 {
-                    DeviceConnector.Open(new TextLog(new StringWriter())).ProgressReportEvent += (s, e) => { if (e.status != null) run.Statuses.Add(e.status); };
-                    NewForm().ShowDialog();
+                    FormInstance.SetValue(null, null);
+                    typeof(UpdateTypeForm).Assembly.EntryPoint.Invoke(null, null);
                 }
-                catch (Exception e)
+                catch (TargetInvocationException e)
                 {
-                    run.Error = e;
+                    escaped = e.InnerException;
                 }
                 finally
                 {
                     answer.Dispose();
-                    Application.ThreadException -= onError;
                     DeviceConnector.Instance().Close();
                 }
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             Assert.True(thread.Join(120000), "The updater did not finish");
+            Assert.Null(escaped);
+            using (var log = new StreamReader(new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                log.BaseStream.Seek(logStart, SeekOrigin.Begin);
+                run.Log = log.ReadToEnd();
+            }
             return run;
         }
 
@@ -89,6 +99,8 @@ namespace Tests.FusionClient
             foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Visible && Seen.Add(f)).ToArray())
             {
                 onForm(form);
+                if (form is DoUpdateForm)
+                    DeviceConnector.Instance().ProgressReportEvent += (s, e) => { if (e.status != null) Statuses.Add(e.status); };
                 if (form is FinishedForm)
                 {
                     Results = ((FinishedForm)form).ResultsString;
@@ -97,6 +109,7 @@ namespace Tests.FusionClient
                 else if (form.GetType().Name == "MessageBoxForm")
                 {
                     Captions.Add(form.Text);
+                    Messages.Add(Field<string>(form, "msgbox_text"));
                     var buttons = form.Controls.OfType<Button>().ToArray();
                     (buttons.FirstOrDefault(b => b.Text == "Yes") ?? buttons.First(b => b.Text == "OK")).PerformClick();
                 }

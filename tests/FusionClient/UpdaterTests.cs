@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Common;
 using EdgeDeviceLibrary;
@@ -48,7 +49,6 @@ namespace Tests.FusionClient
             {
                 var run = UpdaterRun.Start();
                 Assert.Equal(new[] { "No Updates" }, run.Captions);
-                Assert.Null(run.Error);
                 Assert.Null(run.Results);
             }
         }
@@ -60,7 +60,6 @@ namespace Tests.FusionClient
             {
                 var run = UpdaterRun.Start();
 
-                Assert.Null(run.Error);
                 Assert.Equal(new[] { "Update Now?", "" }, run.Captions);
                 Assert.Equal("Firmware Description:\r\n\r\nFirmware 12.03: faster start-up\r\n\r\nCalibration Description:\r\n\r\nCalibration 5.07 for PN-100", run.Results);
                 Assert.Equal(new[] { "Writing firmware", "Please wait...", "Writing calibration" }, run.Statuses.Distinct());
@@ -82,22 +81,29 @@ namespace Tests.FusionClient
         {
             using (var device = UpdaterRun.Device("serial_number=6003", "firmware=12.01", "calibration=5.01"))
             {
+                File.Delete(Path.Combine("Data", "firmware-1203.bin"));
+                bool pressed = false;
                 var run = UpdaterRun.Start(form =>
                 {
                     var update = form as DoUpdateForm;
                     if (update == null)
                         return;
-                    // Cancel is pressed while the calibration downloads.
+                    // Cancel is clicked, through the window's messages, while the firmware downloads.
                     var download = UpdaterRun.Field<FileTransferDownload>(update, "fileTransferDownload1");
                     download.ProgressChanged += (s, e) =>
                     {
-                        if (download.RemoteFileName.StartsWith("calibration"))
-                            update.Invoke((MethodInvoker)(() => UpdaterRun.Field<Button>(update, "buttonCancel").PerformClick()));
+                        if (pressed)
+                            return;
+                        pressed = true;
+                        update.BeginInvoke((MethodInvoker)(() => UpdaterRun.Field<Button>(update, "buttonCancel").PerformClick()));
+                        SpinWait.SpinUntil(() => download.CancellationPending, 5000);
                     };
                 });
 
                 Assert.Equal("Update Canceled by you.", run.Results);
                 Assert.False(File.Exists(device.AreaFile("firmware")));
+                Assert.False(File.Exists(device.AreaFile("calibration")));
+                Assert.False(File.Exists(Path.Combine("Data", "firmware-1203.bin")));
                 Assert.Contains("\"Metadata\": \"Cancelled\"", State);
             }
         }
@@ -114,8 +120,9 @@ namespace Tests.FusionClient
                         File.WriteAllText(device.DeviceFile, File.ReadAllText(device.DeviceFile).Replace("busy=0", "busy=1"));
                 });
 
-                Assert.IsType<ApplicationException>(run.Error);
-                Assert.StartsWith("The device may be in demo mode", run.Error.Message);
+                Assert.Equal("Error", run.Captions.Last());
+                Assert.StartsWith("The device may be in demo mode", run.Messages.Last());
+                Assert.Contains("System.ApplicationException: The device may be in demo mode", run.Log);
             }
         }
 
@@ -126,7 +133,9 @@ namespace Tests.FusionClient
             {
                 var run = UpdaterRun.Start();
 
-                Assert.StartsWith("Unable to update firmware: Timed out...retried", run.Error.Message);
+                Assert.Equal("Error", run.Captions.Last());
+                Assert.StartsWith("Unable to update firmware: Timed out...retried", run.Messages.Last());
+                Assert.Contains("Unable to update firmware: Timed out...retried", run.Log);
                 Assert.Contains("Unable to update firmware - ", File.ReadAllText(Path.Combine(Server.DataFolder, "log.txt")));
             }
         }

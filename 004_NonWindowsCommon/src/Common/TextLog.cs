@@ -17,9 +17,9 @@ namespace Common
         }
 
         /// <summary>
-        /// Appends to the file at path.
+        /// Appends to the file at path, which another log may hold open too.
         /// </summary>
-        public TextLog(string path) : this(new StreamWriter(path, true) { AutoFlush = true })
+        public TextLog(string path) : this(new StreamWriter(new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true })
         {
         }
 

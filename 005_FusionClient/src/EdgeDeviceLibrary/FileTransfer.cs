@@ -2,6 +2,9 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.IO.Hashing;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows.Forms;
 using PrivoVik.Models;
 
 namespace EdgeDeviceLibrary
@@ -55,10 +58,39 @@ namespace EdgeDeviceLibrary
         public string LocalSaveFolder { get; set; }
 
         /// <summary>
-        /// Downloads the file into ms on the calling thread, reporting progress, until done or
-        /// CancelAsync; checks the server's checksum when IncludeHashVerification is set.
+        /// Downloads the file into ms on a worker thread and waits for it, reporting progress,
+        /// until done or CancelAsync; checks the server's checksum when IncludeHashVerification
+        /// is set. A window thread keeps handling its messages while it waits, so progress is
+        /// drawn and Cancel is acted on.
         /// </summary>
         public void RunWorkerSync(ref MemoryStream ms)
+        {
+            var target = ms;
+            ExceptionDispatchInfo error = null;
+            var worker = new Thread(() =>
+            {
+                try
+                {
+                    Download(target);
+                }
+                catch (Exception e)
+                {
+                    error = ExceptionDispatchInfo.Capture(e);
+                }
+            });
+            worker.Name = "Download Thread";
+            worker.IsBackground = true;
+            worker.Start();
+            while (!worker.Join(50))
+            {
+                if (Application.MessageLoop)
+                    Application.DoEvents();
+            }
+            if (error != null)
+                error.Throw();
+        }
+
+        private void Download(MemoryStream ms)
         {
             var connector = DeviceConnector.Instance();
             using (var file = connector.DataService.RetrieveAsync(new FileRequest { Token = connector.Token, Filename = RemoteFileName }))

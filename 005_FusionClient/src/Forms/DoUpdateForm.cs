@@ -351,7 +351,7 @@ namespace FusionClient.Forms
             Refresh();
             
             MemoryStream msFirmware = new MemoryStream();
-            // The firmware download runs synchronously on the UI thread. Its progress reaches
+            // The UI thread waits for the firmware download while handling its messages. Its progress reaches
             // progressBar1 through fileTransferDownload1_ProgressChanged.
             if (Download(connector.FirmwareIDTargetPath, 0, ref msFirmware))
             {
