@@ -255,8 +255,7 @@ namespace EdgeDeviceLibrary.Communicator
         }
 
         /// <summary>
-        /// Tells the server how the update offered ended (completed, cancelled, or not run), and
-        /// clears the device's force-update flag once it completed.
+        /// Tells the server how the update offered ended (completed, cancelled, or not run).
         /// </summary>
         public void UpdateComplete()
         {
