@@ -16,10 +16,10 @@ namespace PrivoVik
 {
 	/// <summary>
 	/// NonShared means each importer gets its own instance, so each holds its own lazily built
-	/// channel and factory.
+	/// channel and factory, closed when the container releases the instance.
 	/// </summary>
 	[PartCreationPolicy(CreationPolicy.NonShared), Export(typeof(IDataService))]
-	public class DataChannel : IDataService, IWcfClientBinding
+	public class DataChannel : IDataService, IWcfClientBinding, IDisposable
 	{
 		#region Member Variables
 		private ChannelFactory<IDataService> Channel;
@@ -31,7 +31,18 @@ namespace PrivoVik
 		public string BindingId { get; set; }
 		protected IDataService Client
 		{
-			get { return _Client.Value; }
+			get
+			{
+				// A faulted channel takes no more calls: it and its factory are aborted, and the
+				// call gets a new one.
+				if (_Client.IsValueCreated && ((ICommunicationObject)_Client.Value).State == CommunicationState.Faulted)
+				{
+					((ICommunicationObject)_Client.Value).Abort();
+					Channel.Abort();
+					_Client = new Lazy<IDataService>(CreateClient);
+				}
+				return _Client.Value;
+			}
 		}
 		#endregion
 
@@ -223,13 +234,22 @@ namespace PrivoVik
 				throw UpdateFault.Throw( e );
 			}
 		}
+
+		/// <summary>
+		/// Closes the factory, and with it the channel, if one was built.
+		/// </summary>
+		public void Dispose()
+		{
+			if (Channel != null)
+				Channel.Abort();
+		}
 		#endregion
 
 		#region Private Methods
 		private IDataService CreateClient()
 		{
-			// The factory is stored in a field to keep it alive along with its channel, and
-			// neither is ever closed here.
+			// The factory is stored in a field to keep it alive along with its channel, until
+			// Dispose or a fault ends both.
 			Channel = new ChannelFactory<IDataService>( BindingId );
 			return Channel.CreateChannel();
 		}

@@ -12,7 +12,7 @@ namespace PrivoVik
 	/// Each importer gets its own instance; the Logger import is Shared, so they all use one log.
 	/// </summary>
 	[PartCreationPolicy(CreationPolicy.NonShared), Export(typeof(IHandshaking))]
-	public class HandshakingChannel : IHandshaking
+	public class HandshakingChannel : IHandshaking, IDisposable
 	{
 		#region Member Variables
 		private Lazy<IHandshaking> _Client;
@@ -24,7 +24,18 @@ namespace PrivoVik
 		protected ILog Logger { get; set; }
 		protected IHandshaking Client
 		{
-			get { return _Client.Value; }
+			get
+			{
+				// A faulted channel takes no more calls: it and its factory are aborted, and the
+				// call gets a new one.
+				if (_Client.IsValueCreated && ((ICommunicationObject)_Client.Value).State == CommunicationState.Faulted)
+				{
+					((ICommunicationObject)_Client.Value).Abort();
+					Channel.Abort();
+					_Client = new Lazy<IHandshaking>(CreateClient);
+				}
+				return _Client.Value;
+			}
 		}
 		#endregion
 
@@ -75,6 +86,15 @@ namespace PrivoVik
 			{
 				throw UpdateFault.Throw( e, "Encryption negotiation with the server failed" );
 			}
+		}
+
+		/// <summary>
+		/// Closes the factory, and with it the channel, if one was built.
+		/// </summary>
+		public void Dispose()
+		{
+			if (Channel != null)
+				Channel.Abort();
 		}
 		#endregion
 

@@ -9,7 +9,7 @@ using PrivoVik.Faults;
 namespace PrivoVik
 {
 	[PartCreationPolicy(CreationPolicy.NonShared), Export(typeof(IUpdate))]
-	public class UpdateChannel : IUpdate, IWcfClientBinding
+	public class UpdateChannel : IUpdate, IWcfClientBinding, IDisposable
 	{
 		private ChannelFactory<IUpdate> Channel;
 		private Lazy<IUpdate> _Client;
@@ -18,7 +18,18 @@ namespace PrivoVik
 		public string BindingId { get; set; }
 		protected IUpdate Client
 		{
-			get { return _Client.Value; }
+			get
+			{
+				// A faulted channel takes no more calls: it and its factory are aborted, and the
+				// call gets a new one.
+				if (_Client.IsValueCreated && ((ICommunicationObject)_Client.Value).State == CommunicationState.Faulted)
+				{
+					((ICommunicationObject)_Client.Value).Abort();
+					Channel.Abort();
+					_Client = new Lazy<IUpdate>(CreateClient);
+				}
+				return _Client.Value;
+			}
 		}
 		[Import(RequiredCreationPolicy = CreationPolicy.Shared)]
 		protected ILog Logger { get; set; }
@@ -97,12 +108,22 @@ namespace PrivoVik
 				throw;
 			}
 		}
+
+		/// <summary>
+		/// Closes the factory, and with it the channel, if one was built.
+		/// </summary>
+		public void Dispose()
+		{
+			if (Channel != null)
+				Channel.Abort();
+		}
 		#endregion
 
 		#region Private Methods
 		private IUpdate CreateClient()
 		{
-			// Called once by Lazy; the factory is kept in a field along with the channel.
+			// Called by Lazy, again after a fault; the factory is kept in a field along with the
+			// channel, until Dispose or a fault ends both.
 			Channel = new ChannelFactory<IUpdate>( BindingId );
 			return Channel.CreateChannel();
 		}

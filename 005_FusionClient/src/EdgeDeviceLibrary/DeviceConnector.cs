@@ -41,6 +41,7 @@ namespace EdgeDeviceLibrary
 
         private readonly ILog Logger;
         private readonly IHandshaking Handshaking;
+        private readonly CompositionContainer Container;
         private string task;
         private string status;
         private string token;
@@ -72,13 +73,13 @@ namespace EdgeDeviceLibrary
         {
             Logger = log;
             // The channels are composed from PrivoVik.dll beside the program, with its log.
-            var container = new CompositionContainer(new SelectiveDirectoryCatalogBuilder(AppDomain.CurrentDomain.BaseDirectory, "PrivoVik.dll", new string[0]).BuildCatalog());
+            Container = new CompositionContainer(new SelectiveDirectoryCatalogBuilder(AppDomain.CurrentDomain.BaseDirectory, "PrivoVik.dll", new string[0]).BuildCatalog());
             var batch = new CompositionBatch();
             batch.AddPart(new ManualMefExport(typeof(ILog), CreationPolicy.Shared, log));
-            container.Compose(batch);
-            Handshaking = container.GetExportedValue<IHandshaking>();
-            Update = container.GetExportedValue<IUpdate>();
-            DataService = container.GetExportedValue<IDataService>();
+            Container.Compose(batch);
+            Handshaking = Container.GetExportedValue<IHandshaking>();
+            Update = Container.GetExportedValue<IUpdate>();
+            DataService = Container.GetExportedValue<IDataService>();
             communicator = new DeviceCommunicator(this);
             GeneralEvent.GeneralEventRaised += OnGeneralEvent;
         }
@@ -109,9 +110,13 @@ namespace EdgeDeviceLibrary
             return communicator.IsConnected();
         }
 
+        /// <summary>
+        /// Closes the device and the server's channels.
+        /// </summary>
         public void Close()
         {
             GeneralEvent.GeneralEventRaised -= OnGeneralEvent;
+            Container.Dispose();
             communicator.Close();
         }
 
