@@ -90,6 +90,9 @@ namespace SLSUSBNET
         [DllImport("kernel32.dll", SetLastError=true)]
         public static extern IntPtr CreateEvent(IntPtr lpEventAttributes, bool bManualReset, bool bInitialState, string lpName);
 
+        [DllImport("kernel32.dll", SetLastError=true)]
+        public static extern bool CloseHandle(IntPtr hObject);
+
         /// <summary>
         /// No SetLastError here, so GetLastError after this call does not reflect it.
         /// </summary>

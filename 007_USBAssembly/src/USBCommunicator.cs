@@ -184,6 +184,20 @@ namespace USBAssembly
         {
             CloseThreads();
 
+            // The devices left open and the wait handles end with the communicator.
+            lock (locker)
+            {
+                foreach (int handle in _htDevices.Values)
+                {
+                    SLSNETAPI.SLS_W32_CloseHandle(handle);
+                }
+                _htDevices.Clear();
+            }
+            _primaryWaitHandle.Close();
+            _readWaitHandle.Close();
+            _writeWaitHandle.Close();
+            _closeWaitHandle.Close();
+
             GC.SuppressFinalize(this);
         }
 
@@ -404,11 +418,10 @@ namespace USBAssembly
                     Flag,
                     0);
 
-                    // A failed open, a handle of -1, is not stored, but the method still returns
-                    // true; only an exception returns false.
+                    // A failed open, a handle of -1, is not stored, and the method returns false.
                     if (iDeviceHandle != -1) _htDevices[sDeviceSerial] = iDeviceHandle;
+                    bIsSuccess = iDeviceHandle != -1;
                 }
-                bIsSuccess = true;
             }
             catch (Exception ex)
             {
@@ -451,8 +464,8 @@ namespace USBAssembly
                     // The handle is stored under the description text, so later calls must use
                     // that same string as the key.
                     if (iDeviceHandle != -1) _htDevices[sDescription] = iDeviceHandle;
+                    bIsSuccess = iDeviceHandle != -1;
                 }
-                bIsSuccess = true;
             }
             catch {}
 
@@ -535,76 +548,90 @@ namespace USBAssembly
                 HIDOverlapped0.OffsetHigh = 0;
                 HIDOverlapped0.hEvent = SLSNETAPI.CreateEvent(IntPtr.Zero, false, false, null);
 
-                if (!SLSNETAPI.SLS_W32_ReadFile(deviceHandle, lpBuffer, (int)bufferSize, ref lpNumberOfBytesRead, ref HIDOverlapped0))
+                try
                 {
-                    int status = Marshal.GetLastWin32Error();
-
-                    // A read that does not finish at once reports ERROR_IO_PENDING and is then
-                    // waited for; a read that finishes at once keeps the count written into
-                    // lpNumberOfBytesRead.
-                    if (status == ERROR_IO_PENDING)
+                    if (!SLSNETAPI.SLS_W32_ReadFile(deviceHandle, lpBuffer, (int)bufferSize, ref lpNumberOfBytesRead, ref HIDOverlapped0))
                     {
-                        int waitResult = SLSNETAPI.WaitForSingleObject(HIDOverlapped0.hEvent, (uint)timeoutMilliseconds);
+                        int status = Marshal.GetLastWin32Error();
 
-                        switch (waitResult)
+                        // A read that does not finish at once reports ERROR_IO_PENDING and is then
+                        // waited for; a read that finishes at once keeps the count written into
+                        // lpNumberOfBytesRead.
+                        if (status == ERROR_IO_PENDING)
                         {
-                            case WAIT_ABANDONED:
-                                throw new UsbException("ReadFile abandoned");
-                            case WAIT_OBJECT_0:
+                            int waitResult = SLSNETAPI.WaitForSingleObject(HIDOverlapped0.hEvent, (uint)timeoutMilliseconds);
 
-                                int bytesRead = 0;
+                            switch (waitResult)
+                            {
+                                case WAIT_ABANDONED:
+                                    throw new UsbException("ReadFile abandoned");
+                                case WAIT_OBJECT_0:
 
-                                // Got result; check status
-                                if (SLSNETAPI.SLS_W32_GetOverlappedResult(deviceHandle, ref HIDOverlapped0, ref bytesRead, true))
-                                {
-                                    // Done!!
-                                    lpNumberOfBytesRead += bytesRead;
-                                }
-                                else
-                                {
-                                    int iStatus = Marshal.GetLastWin32Error();
+                                    int bytesRead = 0;
 
-                                    string sStatusMessage = null;
-                                    if (Enum.IsDefined(typeof(SLSNETAPI.Device_State), iStatus))
+                                    // Got result; check status
+                                    if (SLSNETAPI.SLS_W32_GetOverlappedResult(deviceHandle, ref HIDOverlapped0, ref bytesRead, true))
                                     {
-                                        sStatusMessage = "SLS_W32_GetOverlappedResult Read Failed - DeviceStatus: " + ((SLSNETAPI.Device_State)iStatus);
+                                        // Done!!
+                                        lpNumberOfBytesRead += bytesRead;
                                     }
                                     else
                                     {
-                                        sStatusMessage = "SLS_W32_GetOverlappedResult Read Failed - Error: 0x" + iStatus.ToString("X");
+                                        int iStatus = Marshal.GetLastWin32Error();
+
+                                        string sStatusMessage = null;
+                                        if (Enum.IsDefined(typeof(SLSNETAPI.Device_State), iStatus))
+                                        {
+                                            sStatusMessage = "SLS_W32_GetOverlappedResult Read Failed - DeviceStatus: " + ((SLSNETAPI.Device_State)iStatus);
+                                        }
+                                        else
+                                        {
+                                            sStatusMessage = "SLS_W32_GetOverlappedResult Read Failed - Error: 0x" + iStatus.ToString("X");
+                                        }
+
+                                        throw new UsbException(sStatusMessage);
+
                                     }
 
-                                    throw new UsbException(sStatusMessage);
+                                    break;
 
-                                }
+                                case WAIT_TIMEOUT:
+                                    // The read is cancelled and waited for, so it cannot end
+                                    // later in this call's OVERLAPPED and buffer.
+                                    SLSNETAPI.SLS_W32_CancelIo(deviceHandle);
+                                    int cancelledBytes = 0;
+                                    SLSNETAPI.SLS_W32_GetOverlappedResult(deviceHandle, ref HIDOverlapped0, ref cancelledBytes, true);
+                                    throw new UsbTimeoutException("Read timeout");
+                                // Any other wait result ends the switch with a zero count, and the
+                                // caller gets an empty buffer.
+                                default:
 
-                                break;
-
-                            case WAIT_TIMEOUT:
-                                throw new UsbTimeoutException("Read timeout");
-                            // Any other wait result ends the switch with a zero count, and the
-                            // caller gets an empty buffer.
-                            default:
-
-                                break;
+                                    break;
+                            }
+                        }
+                        else if(status != 0)
+                        {
+                            Trace.WriteLine("ReadFile error: " + ((uint)status).ToString("X2"));
+                            throw new UsbException("ReadFile error: 0x" + ((uint)status).ToString("X2"));
                         }
                     }
-                    else if(status != 0)
-                    {
-                        Trace.WriteLine("ReadFile error: " + ((uint)status).ToString("X2"));
-                    }
-                }
-                // The caller's buffer is always replaced, even after a short or failed read, so it
-                // always has exactly bufferSize bytes.
-                buffer = lpBuffer;
+                    // The caller's buffer is always replaced, even after a short read, so it
+                    // always has exactly bufferSize bytes.
+                    buffer = lpBuffer;
 
-                if (lpNumberOfBytesRead != bufferSize)
-                {
-                    // The message always shows MAXPACKETSIZE as the expected count, whatever
-                    // bufferSize was asked for.
-                    Trace.WriteLine("ReadFile error (didn't read full packet: " + lpNumberOfBytesRead + "/" + MAXPACKETSIZE + ")");
+                    if (lpNumberOfBytesRead != bufferSize)
+                    {
+                        // The message always shows MAXPACKETSIZE as the expected count, whatever
+                        // bufferSize was asked for.
+                        Trace.WriteLine("ReadFile error (didn't read full packet: " + lpNumberOfBytesRead + "/" + MAXPACKETSIZE + ")");
+                    }
+                    return lpNumberOfBytesRead;
                 }
-                return lpNumberOfBytesRead;
+                finally
+                {
+                    // The event is this read's own, closed however the read ends.
+                    SLSNETAPI.CloseHandle(HIDOverlapped0.hEvent);
+                }
             }
         }
 
@@ -1302,93 +1329,100 @@ namespace USBAssembly
 
                 HIDOverlapped1.Offset = 0;
                 HIDOverlapped1.OffsetHigh = 0;
-                // A new event is made for every call, and the shown code never closes it.
+                // A new event is made for every call, and closed when the call ends.
                 HIDOverlapped1.hEvent = SLSNETAPI.CreateEvent(IntPtr.Zero, false, false, null);
 
-                int DeviceHandle = StringToHandle(serial);
-
-                if (!SLSNETAPI.SLS_W32_WriteFile(DeviceHandle, buffer, (int)bufferSize, ref iBytesWritten, ref HIDOverlapped1))
+                try
                 {
-                    int status = Marshal.GetLastWin32Error();
+                    int DeviceHandle = StringToHandle(serial);
 
-                    // Only a pending result is waited for. Any other failure is traced, and the
-                    // write count is returned as it stands, often zero.
-                    if (status == ERROR_IO_PENDING)
+                    if (!SLSNETAPI.SLS_W32_WriteFile(DeviceHandle, buffer, (int)bufferSize, ref iBytesWritten, ref HIDOverlapped1))
                     {
-                        // The wait is bounded by the caller's timeout; a timeout throws and leaves
-                        // the operation outstanding, so callers cancel I/O before the next try.
-                        int waitResult = SLSNETAPI.WaitForSingleObject(HIDOverlapped1.hEvent, (uint)timeoutMilliseconds);
+                        int status = Marshal.GetLastWin32Error();
 
-                        switch (waitResult)
+                        // Only a pending result is waited for. Any other failure is traced, and the
+                        // write count is returned as it stands, often zero.
+                        if (status == ERROR_IO_PENDING)
                         {
-                            case WAIT_ABANDONED:
-                                throw new Exception("WriteFile abandoned");
+                            // The wait is bounded by the caller's timeout; a timeout throws and leaves
+                            // the operation outstanding, so callers cancel I/O before the next try.
+                            int waitResult = SLSNETAPI.WaitForSingleObject(HIDOverlapped1.hEvent, (uint)timeoutMilliseconds);
 
-                            case WAIT_OBJECT_0:
+                            switch (waitResult)
+                            {
+                                case WAIT_ABANDONED:
+                                    throw new Exception("WriteFile abandoned");
 
-                                int bytesWritten = 0;
-                                // Got result; check status
-                                if (SLSNETAPI.SLS_W32_GetOverlappedResult(DeviceHandle, ref HIDOverlapped1,
-                                                                              ref bytesWritten, true))
-                                {
-                                    // Done!!
-                                    iBytesWritten += bytesWritten;
-                                    // A completed write that moved fewer bytes than asked throws;
-                                    // the status text built here is not part of the exception.
-                                    if (iBytesWritten != bufferSize)
+                                case WAIT_OBJECT_0:
+
+                                    int bytesWritten = 0;
+                                    // Got result; check status
+                                    if (SLSNETAPI.SLS_W32_GetOverlappedResult(DeviceHandle, ref HIDOverlapped1,
+                                                                                  ref bytesWritten, true))
+                                    {
+                                        // Done!!
+                                        iBytesWritten += bytesWritten;
+                                        // A completed write that moved fewer bytes than asked throws;
+                                        // the status text built here is not part of the exception.
+                                        if (iBytesWritten != bufferSize)
+                                        {
+                                            int iStatus = Marshal.GetLastWin32Error();
+
+                                            string sStatusMessage = null;
+                                            if (Enum.IsDefined(typeof(SLSNETAPI.Device_State), iStatus))
+                                            {
+                                                sStatusMessage = "WriteFile Failed - DeviceStatus: " + ((SLSNETAPI.Device_State)iStatus);
+                                            }
+                                            else
+                                            {
+                                                sStatusMessage = "WriteFile Failed - Error: 0x" + iStatus.ToString("X");
+                                            }
+
+                                            throw new Exception("WriteFileOverlapped failed to write completely");
+                                        }
+                                    }
+                                    else
                                     {
                                         int iStatus = Marshal.GetLastWin32Error();
 
                                         string sStatusMessage = null;
                                         if (Enum.IsDefined(typeof(SLSNETAPI.Device_State), iStatus))
                                         {
-                                            sStatusMessage = "WriteFile Failed - DeviceStatus: " + ((SLSNETAPI.Device_State)iStatus);
+                                            sStatusMessage = "GOR Write Failed - DeviceStatus: " + ((SLSNETAPI.Device_State)iStatus);
                                         }
                                         else
                                         {
-                                            sStatusMessage = "WriteFile Failed - Error: 0x" + iStatus.ToString("X");
+                                            sStatusMessage = "GOR Write Failed - Error: 0x" + iStatus.ToString("X");
                                         }
 
-                                        throw new Exception("WriteFileOverlapped failed to write completely");
+                                        throw new Exception(sStatusMessage);
                                     }
-                                }
-                                else
-                                {
-                                    int iStatus = Marshal.GetLastWin32Error();
+                                    break;
 
-                                    string sStatusMessage = null;
-                                    if (Enum.IsDefined(typeof(SLSNETAPI.Device_State), iStatus))
-                                    {
-                                        sStatusMessage = "GOR Write Failed - DeviceStatus: " + ((SLSNETAPI.Device_State)iStatus);
-                                    }
-                                    else
-                                    {
-                                        sStatusMessage = "GOR Write Failed - Error: 0x" + iStatus.ToString("X");
-                                    }
-
-                                    throw new Exception(sStatusMessage);
-                                }
-                                break;
-
-                            case WAIT_TIMEOUT:
-                                throw new Exception("WriteFile timed out");
-                            default:
-                                throw new Exception("Unknown write result: " + waitResult);
+                                case WAIT_TIMEOUT:
+                                    throw new Exception("WriteFile timed out");
+                                default:
+                                    throw new Exception("Unknown write result: " + waitResult);
+                            }
+                        }
+                        else if (status != 0)
+                        {
+                            if (Enum.IsDefined(typeof(SLSNETAPI.Device_State), status))
+                            {
+                                Trace.WriteLine("WriteFile error: " + ((SLSNETAPI.Device_State)status));
+                            }
+                            else
+                            {
+                                Trace.WriteLine("WriteFile error: " + ((uint)status).ToString("X2"));
+                            }
                         }
                     }
-                    else if (status != 0)
-                    {
-                        if (Enum.IsDefined(typeof(SLSNETAPI.Device_State), status))
-                        {
-                            Trace.WriteLine("WriteFile error: " + ((SLSNETAPI.Device_State)status));
-                        }
-                        else
-                        {
-                            Trace.WriteLine("WriteFile error: " + ((uint)status).ToString("X2"));
-                        }
-                    }
+                    return iBytesWritten;
                 }
-                return iBytesWritten;
+                finally
+                {
+                    SLSNETAPI.CloseHandle(HIDOverlapped1.hEvent);
+                }
             }
         }
 

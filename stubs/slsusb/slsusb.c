@@ -43,8 +43,8 @@ typedef struct { uint32_t Internal, InternalHigh, Offset, OffsetHigh; void *hEve
 static pthread_mutex_t mu = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t cv;
 
-/* Events: handle n is events[n - 1]; bit 0 signalled, bit 1 manual reset. Never freed, since
-   the callers never close them. */
+/* Events: handle n is events[n - 1]; bit 0 signalled, bit 1 manual reset, bit 2 open. The slot
+   of a closed event is taken by the next one made. */
 static unsigned char *events;
 static size_t nevents;
 
@@ -308,12 +308,24 @@ static void set_event(void *h)
 
 void *CreateEvent(void *attributes, int manualReset, int initialState, const char *name)
 {
+    size_t i = 0;
     pthread_mutex_lock(&mu);
-    events = realloc(events, nevents + 1);
-    events[nevents++] = (initialState ? 1 : 0) | (manualReset ? 2 : 0);
-    void *h = (void *)nevents;
+    while (i < nevents && events[i] & 4) i++;
+    if (i == nevents) events = realloc(events, ++nevents);
+    events[i] = 4 | (initialState ? 1 : 0) | (manualReset ? 2 : 0);
     pthread_mutex_unlock(&mu);
-    return h;
+    return (void *)(i + 1);
+}
+
+int CloseHandle(void *h)
+{
+    size_t i = (size_t)h;
+    pthread_mutex_lock(&mu);
+    int ok = i && i <= nevents && events[i - 1] & 4;
+    if (ok) events[i - 1] = 0;
+    pthread_mutex_unlock(&mu);
+    if (!ok) errno = ERROR_INVALID_HANDLE;
+    return ok;
 }
 
 /* Under the lock: 1 when event h is signalled (taking the signal of an auto-reset event). */
@@ -335,7 +347,7 @@ uint32_t WaitForMultipleObjects(int count, void **objects, int waitAll, uint32_t
     if (end.tv_nsec >= 1000000000L) { end.tv_sec++; end.tv_nsec -= 1000000000L; }
     pthread_mutex_lock(&mu);
     for (int i = 0; i < count; i++)
-        if (!objects[i] || (size_t)objects[i] > nevents) {
+        if (!objects[i] || (size_t)objects[i] > nevents || !(events[(size_t)objects[i] - 1] & 4)) {
             pthread_mutex_unlock(&mu);
             errno = ERROR_INVALID_HANDLE;
             return WAIT_FAILED;

@@ -5,6 +5,7 @@ using System.Linq;
 using Edge.Common.Events.GeneralEvent;
 using Edge.Common.Math;
 using ProteusCommand;
+using SLSUSBNET;
 using USBAssembly;
 using Xunit;
 using FlashArea = ProteusCommand.MiniAppCommands.FlashArea;
@@ -71,6 +72,15 @@ namespace Tests.Usb
                 Assert.Equal("1.0.0", info.BootloaderVersion);
                 Assert.Equal("2.5.1", info.FirmwareVersion);
                 Assert.Equal(DeviceFlags.ForceUpdate | DeviceFlags.CanBeUpdated, info.Flags);
+
+                // The command's read and write events are closed: the next event takes the slot
+                // of the one closed before the command.
+                IntPtr before = SLSNETAPI.CreateEvent(IntPtr.Zero, false, false, null);
+                SLSNETAPI.CloseHandle(before);
+                dev.Issue(new Cmd_GetInfo());
+                IntPtr after = SLSNETAPI.CreateEvent(IntPtr.Zero, false, false, null);
+                SLSNETAPI.CloseHandle(after);
+                Assert.Equal(before, after);
             }
         }
 

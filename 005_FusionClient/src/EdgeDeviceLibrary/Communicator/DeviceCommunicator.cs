@@ -45,7 +45,8 @@ namespace EdgeDeviceLibrary.Communicator
             if (Usb.EnumDevices() == 0)
                 throw new UsbException("No device is connected. Connect your device and start again.");
             Serial = Usb.Devices[0].SerialNumber;
-            Usb.OpenUSBDeviceBySerialNumber(Serial);
+            if (!Usb.OpenUSBDeviceBySerialNumber(Serial))
+                throw new UsbException("The device " + Serial + " could not be opened. Connect it again and start again.");
             GetPartNumber(true);
         }
 
@@ -211,8 +212,7 @@ namespace EdgeDeviceLibrary.Communicator
                     return false;
                 Thread.Sleep(500);
             }
-            Usb.OpenUSBDeviceBySerialNumber(Serial);
-            return true;
+            return Usb.OpenUSBDeviceBySerialNumber(Serial);
         }
 
         #endregion Device actions
