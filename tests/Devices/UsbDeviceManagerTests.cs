@@ -146,6 +146,10 @@ namespace Tests.Devices
 
             Assert.True(Manager.Stop());
             Assert.False(b.Configurator.IsOpen);
+
+            // Started again, the manager finds the devices again.
+            Assert.True(Start());
+            Assert.True(Wait.Until(() => Called("connect").Cast<DeviceContainer>().Count(d => d.Observer.Details.SerialNumber == "B") == 2));
         }
 
         [Fact]

@@ -58,6 +58,10 @@ namespace Devices.Communication.PC.Devices.USB
         public bool Start()
         {
             if (this.RunningState == RunningStates.Active) return false;
+            // A Stop before this one ended its worker; the new one runs until the next Stop. It
+            // counts as Active from here, so a second Start() starts no other thread.
+            Stopping = false;
+            RunningState = RunningStates.Active;
             LazyRefresh = true;
             workerThread = new Thread(DetectDevicesThreadProc);
             // The thread uses STA because NewDeviceDetectorWPF is created on it.
@@ -73,10 +77,6 @@ namespace Devices.Communication.PC.Devices.USB
             Log.Diag(DeviceLoggingDiagnosticCategories.Connections,"DeviceManager.Stop");
             if(RunningState == RunningStates.NotRunning)
                 return false;
-
-            // The graveyard is disposed before the worker is stopped. The worker still calls
-            // Graveyard.Tick until it sees Stopping.
-            Graveyard.Dispose();
 
             double ms = LogExecutionTime.For(
                 () =>
@@ -97,6 +97,9 @@ namespace Devices.Communication.PC.Devices.USB
                 }).TotalSeconds;
 
             Log.Diag(DeviceLoggingDiagnosticCategories.Connections,"Device thread join() took {0:F6} seconds", ms);
+
+            // The graveyard is disposed once the worker, which calls Graveyard.Tick, is stopped.
+            Graveyard.Dispose();
 
             // Refind and close all PDAQ devices we were watching.
             lock (lastKnownLock)
@@ -337,8 +340,7 @@ namespace Devices.Communication.PC.Devices.USB
         private void DetectDevicesThreadProc()
         {
             WpfDetector = new NewDeviceDetectorWPF(this, Log);
-            // RunningState only becomes Active here, on the worker thread, so a second Start()
-            // called before this line runs can start another thread.
+            // Start() has already made RunningState Active, before this thread ran.
             RunningState = RunningStates.Active;
             while (!Stopping)
             {
@@ -415,8 +417,10 @@ namespace Devices.Communication.PC.Devices.USB
             // graveyard, so a quick reconnect can bring it back.
             this.DisconnectCallback  = dev => Graveyard.Track( disconnectCallback(dev) );
 
-            // A new graveyard is created on every call, so any sessions tracked by the previous
-            // one are no longer reachable here.
+            // A new graveyard is created on every call; the previous one, and the sessions it
+            // tracked, are disposed.
+            if (this.Graveyard != null)
+                this.Graveyard.Dispose();
             this.Graveyard = new DeviceGraveyard(45, reattachCallback, Log);
 
             if(RunningState == RunningStates.Active)
