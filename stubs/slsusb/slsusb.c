@@ -254,14 +254,17 @@ static void info(uint8_t *r)
 }
 
 /* The device's answer to one packet: byte 0 of a reply echoes the command, byte 1 is its status
-   (0 success); a busy device answers BUSY and an unknown command gets NAK, with the command in
-   byte 1. */
+   (0 success); a busy device answers BUSY and an unknown command (or the one the nak hook names)
+   gets NAK, with the command in byte 1. */
 static void device_packet(const uint8_t *p)
 {
     uint8_t r[PKT] = { p[0] };
     if (!load() || p[0] == POST || hook("silent", p[0])) return;
     if (num("busy")) {
         r[0] = BUSY;
+        r[1] = p[0];
+    } else if (hook("nak", p[0])) {
+        r[0] = NAK;
         r[1] = p[0];
     } else switch (p[0]) {
     case GET_INFO: info(r); break;

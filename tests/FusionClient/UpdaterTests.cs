@@ -127,6 +127,20 @@ namespace Tests.FusionClient
         }
 
         [Fact]
+        public void ACommandTheDeviceDoesNotKnowEndsInItsMessage()
+        {
+            // The settings are restored after the writes, with a command this device does not know.
+            using (UpdaterRun.Device("serial_number=6007", "firmware=12.01", "calibration=5.01", "make_stock_writer=1", "nak=0x14"))
+            {
+                var run = UpdaterRun.Start();
+
+                Assert.Equal("Error", run.Captions.Last());
+                Assert.StartsWith("Command (0x14) is an unknown command.", run.Messages.Last());
+                Assert.Contains("ProteusCmdException: Command (0x14) is an unknown command.", run.Log);
+            }
+        }
+
+        [Fact]
         public void AFirmwareWriteTheDeviceRejectsEndsTheUpdate()
         {
             using (UpdaterRun.Device("serial_number=6005", "firmware=12.01", "calibration=5.01", "reject_packet=2"))

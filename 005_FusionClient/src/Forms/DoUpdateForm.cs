@@ -333,8 +333,9 @@ namespace FusionClient.Forms
                 thread.Start();
                 // Pump the message loop while the worker thread runs, so the form keeps repainting
                 // and stays responsive. Join only runs once the thread has stopped, so it returns
-                // at once.
-                while (thread.ThreadState != System.Threading.ThreadState.Stopped)
+                // at once. IsAlive, since a stopped background thread's state keeps its Background
+                // flag.
+                while (thread.IsAlive)
                 {
                     Application.DoEvents();
                     Thread.Sleep(50);
@@ -372,7 +373,7 @@ namespace FusionClient.Forms
                 cal_thread.Name = "Calibration Download Thread";
                 cal_thread.IsBackground = true;
                 cal_thread.Start();
-                while (cal_thread.ThreadState != System.Threading.ThreadState.Stopped)
+                while (cal_thread.IsAlive)
                 {
                     Application.DoEvents();
                     Thread.Sleep(50);
@@ -494,8 +495,8 @@ namespace FusionClient.Forms
           }
           catch(ProteusCommand.ProteusCmdException e)
           {
-            // Only the device-busy command error is turned into a user message. Other
-            // ProteusCmdException values end the work here without being rethrown.
+            // The device-busy command error is turned into a user message. Other
+            // ProteusCmdException values are passed on as they are.
             if (e.Category == ProteusCommand.ProteusCmdErrorCategory.CommanddError &&
                 e.Error == ProteusCommand.Error.DEVICE_IS_BUSY)
             {
@@ -504,6 +505,7 @@ namespace FusionClient.Forms
               " the device to the computer and reopen Fusion.  If in demo mode, please disconnect and reconnect the device"+
               " making sure to avoid pressing a button or touching the screen then reopen Fusion.", e);
             }
+            throw;
           }
           finally
           {
