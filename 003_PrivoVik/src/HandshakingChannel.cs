@@ -26,14 +26,7 @@ namespace PrivoVik
 		{
 			get
 			{
-				// A faulted channel takes no more calls: it and its factory are aborted, and the
-				// call gets a new one.
-				if (_Client.IsValueCreated && ((ICommunicationObject)_Client.Value).State == CommunicationState.Faulted)
-				{
-					((ICommunicationObject)_Client.Value).Abort();
-					Channel.Abort();
-					_Client = new Lazy<IHandshaking>(CreateClient);
-				}
+				_Client = ClientChannels.Usable(_Client, Channel, CreateClient);
 				return _Client.Value;
 			}
 		}

@@ -1,3 +1,4 @@
+using System;
 using System.ServiceModel;
 using PrivoVik.Faults;
 using PrivoVik.Models;
@@ -85,6 +86,25 @@ namespace PrivoVik
 	public interface IWcfClientBinding
 	{
 		string BindingId { get; set; }
+	}
+
+	/// <summary>
+	/// The lazily built channels of the channel classes.
+	/// </summary>
+	internal static class ClientChannels
+	{
+		/// <summary>
+		/// The client, or a new one from create when it is faulted: a faulted channel takes no
+		/// more calls, so it and its factory are aborted.
+		/// </summary>
+		public static Lazy<T> Usable<T>(Lazy<T> client, ChannelFactory<T> factory, Func<T> create)
+		{
+			if (!client.IsValueCreated || ((ICommunicationObject)client.Value).State != CommunicationState.Faulted)
+				return client;
+			((ICommunicationObject)client.Value).Abort();
+			factory.Abort();
+			return new Lazy<T>(create);
+		}
 	}
 
 	public static class LoggingDiagnosticCategories
