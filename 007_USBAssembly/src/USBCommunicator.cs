@@ -1168,7 +1168,7 @@ namespace USBAssembly
                     string sAbortResult = "Succeeded";
                     // An abort counts as failed when the reply could not be read or the device did
                     // not confirm it.
-                    if (parseResult == ResponseParseResults.READ_ERROR || !cmdAbort.RespSuccess)
+                    if (parseResult == ResponseParseResults.READ_ERROR || !cmdAbort.Resp_Success)
                     {
                         sAbortResult = "Failed";
                     }

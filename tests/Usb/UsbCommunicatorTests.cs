@@ -150,7 +150,7 @@ namespace Tests.Usb
             using (var dev = new StandInDevice("busy=1"))
             {
                 var e = Assert.Throws<ProteusCmdException>(() => dev.Issue(new Cmd_GetInfo()));
-                Assert.True(e.Category == ProteusCmdErrorCategory.CommanddError && e.Error == ProteusCommand.Error.DEVICE_IS_BUSY);
+                Assert.True(e.Category == ProteusCmdErrorCategory.COMMAND && e.Error == ProteusCmdError.USB_NOT_AVAILABLE);
             }
         }
 

@@ -497,8 +497,8 @@ namespace FusionClient.Forms
           {
             // The device-busy command error is turned into a user message. Other
             // ProteusCmdException values are passed on as they are.
-            if (e.Category == ProteusCommand.ProteusCmdErrorCategory.CommanddError &&
-                e.Error == ProteusCommand.Error.DEVICE_IS_BUSY)
+            if (e.Category == ProteusCommand.ProteusCmdErrorCategory.COMMAND &&
+                e.Error == ProteusCommand.ProteusCmdError.USB_NOT_AVAILABLE)
             {
               throw new System.ApplicationException("The device may be in demo mode and/or still connected to the vehicle."+
               "  If connected to the vehicle, please disconnect the device from the vehicle and the computer then reconnect"+

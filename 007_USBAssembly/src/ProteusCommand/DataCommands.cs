@@ -60,10 +60,5 @@ namespace ProteusCommand
             Packet[1] = commandNum;
             Packet[2] = (byte)(encrypted ? 1 : 0);
         }
-
-        public bool RespSuccess
-        {
-            get { return Resp_Success; }
-        }
     }
 }

@@ -13,18 +13,9 @@ namespace ProteusCommand
         COMMAND_RETRIEVE_ERROR,
     }
 
-    /// <summary>
-    /// The updater's names for ProteusCmdError values.
-    /// </summary>
-    public static class Error
-    {
-        public const ProteusCmdError DEVICE_IS_BUSY = ProteusCmdError.USB_NOT_AVAILABLE;
-    }
-
     public enum ProteusCmdErrorCategory
     {
         COMMAND = 1,
-        CommanddError = COMMAND,
     }
 
     /// <summary>
