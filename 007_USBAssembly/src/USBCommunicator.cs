@@ -142,9 +142,9 @@ namespace USBAssembly
                 {
                     try
                     {                        
-                        // int.MinValue sets only the high bit, which this call treats as the
-                        // request for the device count written into Numberdevices.
-                        int Flags = int.MinValue;   
+                        // SLS_LIST_NUMBER_ONLY asks for the device count, written into
+                        // Numberdevices.
+                        int Flags = SLSNETAPI.SLS_LIST_NUMBER_ONLY;   
 
                         int srv = SLSNETAPI.SLS_ListDevices(Numberdevices, NullString, Flags);
 
@@ -370,8 +370,7 @@ namespace USBAssembly
                 {
                     try
                     {
-                        USBDeviceEnum uSBDevice = new USBDeviceEnum(DeviceSerialNumber(i), DeviceDescription(i));
-                        _devices.Add(uSBDevice);
+                        _devices.Add(new USBDeviceEnum(DeviceSerialNumber(i), DeviceDescription(i)));
                     }
                     catch (UsbException e)
                     {
@@ -418,9 +417,9 @@ namespace USBAssembly
                     Flag,
                     0);
 
-                    // A failed open, a handle of -1, is not stored, and the method returns false.
-                    if (iDeviceHandle != -1) _htDevices[sDeviceSerial] = iDeviceHandle;
-                    bIsSuccess = iDeviceHandle != -1;
+                    // A failed open, INVALID_HANDLE_VALUE, is not stored, and the method returns false.
+                    if (iDeviceHandle != SLSNETAPI.INVALID_HANDLE_VALUE) _htDevices[sDeviceSerial] = iDeviceHandle;
+                    bIsSuccess = iDeviceHandle != SLSNETAPI.INVALID_HANDLE_VALUE;
                 }
             }
             catch (Exception ex)
@@ -441,7 +440,7 @@ namespace USBAssembly
             {
                 lock (locker)
                 {
-                    int iDeviceHandle = -1;
+                    int iDeviceHandle = SLSNETAPI.INVALID_HANDLE_VALUE;
 
                     uint uiNumberConnectedDevices = DeviceCount;
 
@@ -463,8 +462,8 @@ namespace USBAssembly
 
                     // The handle is stored under the description text, so later calls must use
                     // that same string as the key.
-                    if (iDeviceHandle != -1) _htDevices[sDescription] = iDeviceHandle;
-                    bIsSuccess = iDeviceHandle != -1;
+                    if (iDeviceHandle != SLSNETAPI.INVALID_HANDLE_VALUE) _htDevices[sDescription] = iDeviceHandle;
+                    bIsSuccess = iDeviceHandle != SLSNETAPI.INVALID_HANDLE_VALUE;
                 }
             }
             catch {}
@@ -542,15 +541,15 @@ namespace USBAssembly
 
                 byte[] lpBuffer = new byte[bufferSize];
 
-                SLSNETAPI.OVERLAPPED HIDOverlapped0 = new SLSNETAPI.OVERLAPPED();
+                SLSNETAPI.OVERLAPPED overlapped = new SLSNETAPI.OVERLAPPED();
 
-                HIDOverlapped0.Offset = 0;
-                HIDOverlapped0.OffsetHigh = 0;
-                HIDOverlapped0.hEvent = SLSNETAPI.CreateEvent(IntPtr.Zero, false, false, null);
+                overlapped.Offset = 0;
+                overlapped.OffsetHigh = 0;
+                overlapped.hEvent = SLSNETAPI.CreateEvent(IntPtr.Zero, false, false, null);
 
                 try
                 {
-                    if (!SLSNETAPI.SLS_W32_ReadFile(deviceHandle, lpBuffer, (int)bufferSize, ref lpNumberOfBytesRead, ref HIDOverlapped0))
+                    if (!SLSNETAPI.SLS_W32_ReadFile(deviceHandle, lpBuffer, (int)bufferSize, ref lpNumberOfBytesRead, ref overlapped))
                     {
                         int status = Marshal.GetLastWin32Error();
 
@@ -559,7 +558,7 @@ namespace USBAssembly
                         // lpNumberOfBytesRead.
                         if (status == ERROR_IO_PENDING)
                         {
-                            int waitResult = SLSNETAPI.WaitForSingleObject(HIDOverlapped0.hEvent, (uint)timeoutMilliseconds);
+                            int waitResult = SLSNETAPI.WaitForSingleObject(overlapped.hEvent, (uint)timeoutMilliseconds);
 
                             switch (waitResult)
                             {
@@ -570,7 +569,7 @@ namespace USBAssembly
                                     int bytesRead = 0;
 
                                     // Got result; check status
-                                    if (SLSNETAPI.SLS_W32_GetOverlappedResult(deviceHandle, ref HIDOverlapped0, ref bytesRead, true))
+                                    if (SLSNETAPI.SLS_W32_GetOverlappedResult(deviceHandle, ref overlapped, ref bytesRead, true))
                                     {
                                         // Done!!
                                         lpNumberOfBytesRead += bytesRead;
@@ -600,7 +599,7 @@ namespace USBAssembly
                                     // later in this call's OVERLAPPED and buffer.
                                     SLSNETAPI.SLS_W32_CancelIo(deviceHandle);
                                     int cancelledBytes = 0;
-                                    SLSNETAPI.SLS_W32_GetOverlappedResult(deviceHandle, ref HIDOverlapped0, ref cancelledBytes, true);
+                                    SLSNETAPI.SLS_W32_GetOverlappedResult(deviceHandle, ref overlapped, ref cancelledBytes, true);
                                     throw new UsbTimeoutException("Read timeout");
                                 // Any other wait result ends the switch with a zero count, and the
                                 // caller gets an empty buffer.
@@ -630,7 +629,7 @@ namespace USBAssembly
                 finally
                 {
                     // The event is this read's own, closed however the read ends.
-                    SLSNETAPI.CloseHandle(HIDOverlapped0.hEvent);
+                    SLSNETAPI.CloseHandle(overlapped.hEvent);
                 }
             }
         }
@@ -730,7 +729,7 @@ namespace USBAssembly
 
             // Sends a post command that is expected to get no reply, after cancelling pending I/O,
             // so the reply buffer is refilled from whatever the device sends next.
-            buffer[0] = 0x60;  // POST command....should timeout
+            buffer[0] = (byte)CommandEnum.Post;  // POST command....should timeout
 
             try
             {
@@ -1102,15 +1101,7 @@ namespace USBAssembly
                     } while ( parseResult == ResponseParseResults.RESPONSE_MISSING );
 
 
-                    bool bSuccess = false;
-                    if (cmdParent.SendAsRawData)
-                    {
-                        bSuccess = ((Cmd_RawData) cmdDataPacket).Resp_Success;
-                    }
-                    else
-                    {
-                        bSuccess = ((Cmd_PacketData) cmdDataPacket).Resp_Success;
-                    }
+                    bool bSuccess = cmdDataPacket.Resp_Success;
                     // Only a successful reply moves the offset, packet counter and progress
                     // forward; a failed reply sends the same slice again with the same counter.
                     if (bSuccess)
@@ -1325,18 +1316,18 @@ namespace USBAssembly
             {
                 int iBytesWritten = 0;
 
-                SLSNETAPI.OVERLAPPED HIDOverlapped1 = new SLSNETAPI.OVERLAPPED();
+                SLSNETAPI.OVERLAPPED overlapped = new SLSNETAPI.OVERLAPPED();
 
-                HIDOverlapped1.Offset = 0;
-                HIDOverlapped1.OffsetHigh = 0;
+                overlapped.Offset = 0;
+                overlapped.OffsetHigh = 0;
                 // A new event is made for every call, and closed when the call ends.
-                HIDOverlapped1.hEvent = SLSNETAPI.CreateEvent(IntPtr.Zero, false, false, null);
+                overlapped.hEvent = SLSNETAPI.CreateEvent(IntPtr.Zero, false, false, null);
 
                 try
                 {
                     int DeviceHandle = StringToHandle(serial);
 
-                    if (!SLSNETAPI.SLS_W32_WriteFile(DeviceHandle, buffer, (int)bufferSize, ref iBytesWritten, ref HIDOverlapped1))
+                    if (!SLSNETAPI.SLS_W32_WriteFile(DeviceHandle, buffer, (int)bufferSize, ref iBytesWritten, ref overlapped))
                     {
                         int status = Marshal.GetLastWin32Error();
 
@@ -1346,7 +1337,7 @@ namespace USBAssembly
                         {
                             // The wait is bounded by the caller's timeout; a timeout throws and leaves
                             // the operation outstanding, so callers cancel I/O before the next try.
-                            int waitResult = SLSNETAPI.WaitForSingleObject(HIDOverlapped1.hEvent, (uint)timeoutMilliseconds);
+                            int waitResult = SLSNETAPI.WaitForSingleObject(overlapped.hEvent, (uint)timeoutMilliseconds);
 
                             switch (waitResult)
                             {
@@ -1357,7 +1348,7 @@ namespace USBAssembly
 
                                     int bytesWritten = 0;
                                     // Got result; check status
-                                    if (SLSNETAPI.SLS_W32_GetOverlappedResult(DeviceHandle, ref HIDOverlapped1,
+                                    if (SLSNETAPI.SLS_W32_GetOverlappedResult(DeviceHandle, ref overlapped,
                                                                                   ref bytesWritten, true))
                                     {
                                         // Done!!
@@ -1421,7 +1412,7 @@ namespace USBAssembly
                 }
                 finally
                 {
-                    SLSNETAPI.CloseHandle(HIDOverlapped1.hEvent);
+                    SLSNETAPI.CloseHandle(overlapped.hEvent);
                 }
             }
         }
@@ -1520,7 +1511,7 @@ namespace USBAssembly
         {
             lock (locker)
             {
-                int resetStatus = (int)SLSNETAPI.SLS_ResetDevice(StringToHandle(sSerialNumberOrDescription));
+                SLSNETAPI.SLS_ResetDevice(StringToHandle(sSerialNumberOrDescription));
             }
         }
 
@@ -1537,18 +1528,18 @@ namespace USBAssembly
         /// </summary>
         public string DeviceSerialNumber(uint uiIndex)
         {
-            byte[] ui4bAlloc = new byte[4];
-            ByteArray.FromUInt32(uiIndex, ref ui4bAlloc);
+            byte[] indexBytes = new byte[4];
+            ByteArray.FromUInt32(uiIndex, ref indexBytes);
 
-            byte[] NullString = new byte[64];
+            byte[] serialNumber = new byte[64];
             
             lock (locker)
             {
-                // The flags pick what to list for the index in ui4bAlloc: 0x40000001 for the
-                // serial number, 0x40000002 below for the description.
-                int Flags = 0x40000001;
+                // The flags pick what to list for the index in indexBytes: the serial number
+                // here, the description below.
+                int Flags = SLSNETAPI.SLS_LIST_BY_INDEX | SLSNETAPI.SLS_OPEN_BY_SERIAL_NUMBER;
 
-                var srv = SLSNETAPI.SLS_ListDevices(ui4bAlloc, NullString, Flags);
+                var srv = SLSNETAPI.SLS_ListDevices(indexBytes, serialNumber, Flags);
 
                 if (!SLSUSBInterface.SLS_SUCCESS(srv))
                 {
@@ -1557,7 +1548,7 @@ namespace USBAssembly
             }
             // The 64-byte buffer is turned into a string after the lock; a failed call throws
             // before that.
-            return ByteArray.ToString(NullString);
+            return ByteArray.ToString(serialNumber);
         }
 
         /// <summary>
@@ -1565,23 +1556,23 @@ namespace USBAssembly
         /// </summary>
         public string DeviceDescription(uint uiIndex)
         {
-            byte[] ui4bAlloc = new byte[4];
-            ByteArray.FromUInt32(uiIndex, ref ui4bAlloc);
+            byte[] indexBytes = new byte[4];
+            ByteArray.FromUInt32(uiIndex, ref indexBytes);
 
-            byte[] NullString = new byte[64];
+            byte[] description = new byte[64];
 
             lock (locker)
             {
-                int Flags = 0x40000002;
+                int Flags = SLSNETAPI.SLS_LIST_BY_INDEX | SLSNETAPI.SLS_OPEN_BY_DESCRIPTION;
 
-                var srv = SLSNETAPI.SLS_ListDevices(ui4bAlloc, NullString, Flags);
+                var srv = SLSNETAPI.SLS_ListDevices(indexBytes, description, Flags);
 
                 if (!SLSUSBInterface.SLS_SUCCESS(srv))
                 {
                     throw new UsbException("Failed to retrieve description");
                 }
             }
-            return ByteArray.ToString(NullString);
+            return ByteArray.ToString(description);
         }
 
         #endregion Interface
