@@ -30,19 +30,15 @@ namespace Devices.Communication.PC.Devices.Serial
 
             Action<bool, bool> toggleLogging;
             SerialPortDeviceConfigurator config;
-            ISerialObserver baseObserver, serialObserver;
+            ISerialObserver serialObserver;
 
-            // The two branches differ only in the observer type. Both assign the same object to
-            // baseObserver and serialObserver.
             if (useDedicatedReadThread == false)
             {
-                baseObserver = new SerialPortDeviceObserver(serialPort, readerStream, logger);
-                serialObserver = baseObserver;
+                serialObserver = new SerialPortDeviceObserver(serialPort, readerStream, logger);
             }
             else
             {
-                baseObserver = new SerialPortDeviceDedicatedThreadObserver(serialPort, readerStream, logger);
-                serialObserver = baseObserver;
+                serialObserver = new SerialPortDeviceDedicatedThreadObserver(serialPort, readerStream, logger);
             }
 
             if (deviceDetails != null)

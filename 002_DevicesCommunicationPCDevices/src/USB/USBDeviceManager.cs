@@ -78,7 +78,7 @@ namespace Devices.Communication.PC.Devices.USB
             if(RunningState == RunningStates.NotRunning)
                 return false;
 
-            double ms = LogExecutionTime.For(
+            double seconds = LogExecutionTime.For(
                 () =>
                 {
                     Stopping = true;
@@ -96,7 +96,7 @@ namespace Devices.Communication.PC.Devices.USB
                     }
                 }).TotalSeconds;
 
-            Log.Diag(DeviceLoggingDiagnosticCategories.Connections,"Device thread join() took {0:F6} seconds", ms);
+            Log.Diag(DeviceLoggingDiagnosticCategories.Connections,"Device thread join() took {0:F6} seconds", seconds);
 
             // The graveyard is disposed once the worker, which calls Graveyard.Tick, is stopped.
             Graveyard.Dispose();
@@ -155,11 +155,11 @@ namespace Devices.Communication.PC.Devices.USB
         /// </summary>
         /// <param name="newDeviceList">The new list of FTDI devices. Items in this list that are absent from "common" are new items.</param>
         /// <param name="common">The list of FT_DEVICE_INFO_NODEs that exists in both the old lastKnownIDevices and the newly returned newDeviceList. THIS LIST WILL BE MODIFIED!</param>
-        /// <param name="mid">The function transforms an FT_DEVICE_INFO_NODE to a unique string. Defaults to MakeIDString.</param>
-        private void LogDeviceChanges(List<FTDI.FT_DEVICE_INFO_NODE> newDeviceList, List<FTDI.FT_DEVICE_INFO_NODE> common, Func<FTDI.FT_DEVICE_INFO_NODE, string> mid)
+        /// <param name="idString">The function transforms an FT_DEVICE_INFO_NODE to a unique string. Defaults to MakeIDString.</param>
+        private void LogDeviceChanges(List<FTDI.FT_DEVICE_INFO_NODE> newDeviceList, List<FTDI.FT_DEVICE_INFO_NODE> common, Func<FTDI.FT_DEVICE_INFO_NODE, string> idString)
         {
-            Action<FTDI.FT_DEVICE_INFO_NODE> PrinterOfNodes = (FTDI.FT_DEVICE_INFO_NODE n) => Log.Diag(DeviceLoggingDiagnosticCategories.Connections,"Device: {0}, VID {1:X}, PID {2:X}, Location {3}, SN {4}, unique ID: {5}",
-                n.Description, FtdiDeviceStream.GetVID(n.ID), FtdiDeviceStream.GetPID(n.ID), n.LocId, n.SerialNumber, mid(n));
+            Action<FTDI.FT_DEVICE_INFO_NODE> logNode = (FTDI.FT_DEVICE_INFO_NODE n) => Log.Diag(DeviceLoggingDiagnosticCategories.Connections,"Device: {0}, VID {1:X}, PID {2:X}, Location {3}, SN {4}, unique ID: {5}",
+                n.Description, FtdiDeviceStream.GetVID(n.ID), FtdiDeviceStream.GetPID(n.ID), n.LocId, n.SerialNumber, idString(n));
 
             Log.Diag(DeviceLoggingDiagnosticCategories.Connections,"DeviceManager] Device changes detected." + Environment.NewLine);
             Log.Diag(DeviceLoggingDiagnosticCategories.Connections,"LastKnownIDevices:" + Environment.NewLine + "==========");
@@ -168,48 +168,48 @@ namespace Devices.Communication.PC.Devices.USB
             oldDeviceList.Sort((a, b) => a.SerialNumber.CompareTo(b.SerialNumber));
             foreach(var node in oldDeviceList)
             {
-                PrinterOfNodes(node);
+                logNode(node);
             }
             
             Log.Diag(DeviceLoggingDiagnosticCategories.Connections,"NewDeviceList:" + Environment.NewLine + "==========");
             newDeviceList.Sort((a, b) => a.SerialNumber.CompareTo(b.SerialNumber));
-            newDeviceList.ForEach(PrinterOfNodes);
+            newDeviceList.ForEach(logNode);
 
             Log.Diag(DeviceLoggingDiagnosticCategories.Connections,"Intersection of the two lists (devices that neither connected nor disconnected):" + Environment.NewLine + "==========");
             common.Sort((a, b) => a.SerialNumber.CompareTo(b.SerialNumber));
-            common.ForEach(PrinterOfNodes);
+            common.ForEach(logNode);
         }
         private void ReconcileFTDIDeviceChanges(List<FTDI.FT_DEVICE_INFO_NODE> newDeviceList)
         {
             List<FTDI.FT_DEVICE_INFO_NODE> common = null;
-            Func<FTDI.FT_DEVICE_INFO_NODE, string> mid = FtdiDeviceStream.MakeIDString;
+            Func<FTDI.FT_DEVICE_INFO_NODE, string> idString = FtdiDeviceStream.MakeIDString;
             lock (lastKnownLock)
             {
                 // Any node of unknown type or with a blank description forces another full scan on
                 // the next wake-up, because such nodes are usually reported while a device is
                 // still enumerating.
-                if (/**if newDeviceList contains a FT_DEVICE_UNKNOWN, check for that prior to serial number checks**/ newDeviceList.Any(node => node.Type == FTDI.FT_DEVICE.FT_DEVICE_UNKNOWN || !ValidSerialNumber(node)))
+                if (/**if newDeviceList contains a FT_DEVICE_UNKNOWN, check for that prior to description checks**/ newDeviceList.Any(node => node.Type == FTDI.FT_DEVICE.FT_DEVICE_UNKNOWN || !HasDescription(node)))
                 {
                     LazyRefresh = true;
                 }
 
                 // Matching is by the unique ID string from MakeIDString, not by reference, because
                 // every scan returns fresh node objects.
-                common = newDeviceList.Where(d => lastKnownIDevices.Any(dev => mid(AsFtdi(dev).FtdiNode) == mid(d))).ToList();
+                common = newDeviceList.Where(d => lastKnownIDevices.Any(dev => idString(AsFtdi(dev).FtdiNode) == idString(d))).ToList();
             }
 
             // Removals are handled before arrivals, so a device that dropped and came back under
             // the same ID is closed and tracked by the graveyard before its new session can be
             // resurrected from it.
-            DetectRemovedConnections(common, mid);
-            DetectNewConnections(newDeviceList, common, mid);
+            DetectRemovedConnections(common, idString);
+            DetectNewConnections(newDeviceList, common, idString);
         }
 
         /// <summary>
-        /// Despite its name, this only checks that the description is not blank. The serial number
-        /// is not examined.
+        /// Whether the node has a description; a blank one is usually reported while a device is
+        /// still enumerating.
         /// </summary>
-        private static bool ValidSerialNumber(FTDI.FT_DEVICE_INFO_NODE node)
+        private static bool HasDescription(FTDI.FT_DEVICE_INFO_NODE node)
         {
             return !string.IsNullOrWhiteSpace(node.Description);
         }
@@ -218,7 +218,7 @@ namespace Devices.Communication.PC.Devices.USB
         /// Finally, the callback to disseminate newly-disconnected devices to the clientele will be called for each of them.
         /// </summary>
         /// <param name="common">The intersection of the old list of FTDI devices with a freshly-returned list of FTDI devices. Common objects are unchanged and need not be altered.</param>
-        private void DetectRemovedConnections(List<FTDI.FT_DEVICE_INFO_NODE> common, Func<FTDI.FT_DEVICE_INFO_NODE, string> mid)
+        private void DetectRemovedConnections(List<FTDI.FT_DEVICE_INFO_NODE> common, Func<FTDI.FT_DEVICE_INFO_NODE, string> idString)
         {
             List<DeviceContainer> removedDevices = new List<DeviceContainer>();
             // Detect device disconnections:
@@ -230,10 +230,10 @@ namespace Devices.Communication.PC.Devices.USB
                 for (int i = lastKnownIDevices.Count - 1; i >= 0; --i)
                 {
                     FTDI.FT_DEVICE_INFO_NODE node = AsFtdi(lastKnownIDevices[i]).FtdiNode;
-                    if (!common.Any(n => mid(n) == mid(node)))
+                    if (!common.Any(n => idString(n) == idString(node)))
                     {
                         report += string.Format("{0}, VID {1:X}, PID {2:X}, Location {3}, SN {4}, unique ID: {5}{6}",
-                            node.Description, FtdiDeviceStream.GetVID(node.ID), FtdiDeviceStream.GetPID(node.ID), node.LocId, node.SerialNumber, mid(node), Environment.NewLine);
+                            node.Description, FtdiDeviceStream.GetVID(node.ID), FtdiDeviceStream.GetPID(node.ID), node.LocId, node.SerialNumber, idString(node), Environment.NewLine);
                         // The stream is closed under the lock but disposed later, outside it,
                         // together with the disconnect callback, so client code never runs while
                         // lastKnownLock is held.
@@ -254,7 +254,7 @@ namespace Devices.Communication.PC.Devices.USB
             }
             removedDevices.Clear();
         }
-        private void DetectNewConnections(List<FTDI.FT_DEVICE_INFO_NODE> newDeviceList, List<FTDI.FT_DEVICE_INFO_NODE> common, Func<FTDI.FT_DEVICE_INFO_NODE, string> mid)
+        private void DetectNewConnections(List<FTDI.FT_DEVICE_INFO_NODE> newDeviceList, List<FTDI.FT_DEVICE_INFO_NODE> common, Func<FTDI.FT_DEVICE_INFO_NODE, string> idString)
         {
             string report = "";
             List<DeviceContainer> connectedDevices = new List<DeviceContainer>();
@@ -265,10 +265,10 @@ namespace Devices.Communication.PC.Devices.USB
                     // New nodes with a blank description or an ID of 0 are skipped. The
                     // unknown-node check in ReconcileFTDIDeviceChanges then makes sure they are
                     // looked at again on a later scan.
-                    if (!common.Any(n => mid(n) == mid(node)) && ValidSerialNumber(node) && node.ID != 0)
+                    if (!common.Any(n => idString(n) == idString(node)) && HasDescription(node) && node.ID != 0)
                     {
                         report += string.Format("{0}, VID {1:X}, PID {2:X}, Location {3}, SN {4}, unique ID: {5}{6}",
-                            node.Description, FtdiDeviceStream.GetVID(node.ID), FtdiDeviceStream.GetPID(node.ID), node.LocId, node.SerialNumber, mid(node), Environment.NewLine);
+                            node.Description, FtdiDeviceStream.GetVID(node.ID), FtdiDeviceStream.GetPID(node.ID), node.LocId, node.SerialNumber, idString(node), Environment.NewLine);
                         // At this point we don't know a lot of things (is it a Dart? A SPAM? A ...), but we can communicate with the port.
                         var observer = new FtdiDeviceObserver();
                         // Each device gets its own FTDI instance, so that opening or closing it
@@ -279,7 +279,7 @@ namespace Devices.Communication.PC.Devices.USB
                         {
                             // ID packs the VID in the upper 16 bits and the PID in the lower 16
                             // bits, for example 0x04036001 gives 0x0403:0x6001.
-                            Log.Diag(DeviceLoggingDiagnosticCategories.Connections,"Unsupported VIDPID: {0}:{1}", node.ID>>16, node.ID & 0XFFFF);
+                            Log.Diag(DeviceLoggingDiagnosticCategories.Connections,"Unsupported VIDPID: {0}:{1}", FtdiDeviceStream.GetVID(node.ID), FtdiDeviceStream.GetPID(node.ID));
                             // An unsupported device is never added to lastKnownIDevices, so it
                             // appears new again on every poll and is logged each time.
                             continue;
@@ -319,8 +319,7 @@ namespace Devices.Communication.PC.Devices.USB
                     // The array has one extra slot, and any slots the driver leaves null are
                     // filtered out below.
                     FTDI.FT_DEVICE_INFO_NODE[] devArray = new FTDI.FT_DEVICE_INFO_NODE[numDevs + 1];
-                    FTDI.FT_STATUS applyingNumToDevs = ftdi.GetDeviceList(devArray);
-                    if (applyingNumToDevs == FTDI.FT_STATUS.FT_OK)
+                    if (ftdi.GetDeviceList(devArray) == FTDI.FT_STATUS.FT_OK)
                     {
                         newDeviceList = devArray.Where(n => n != null).ToList();
                     }
@@ -386,9 +385,9 @@ namespace Devices.Communication.PC.Devices.USB
         }
         private FtdiDeviceStream AsFtdi(DeviceContainer dc)
         {
-            var ssdevice = dc.Data as SeekBufferingStream;
-            if (ssdevice != null)
-                return (FtdiDeviceStream)(ssdevice.PipedStream);
+            var buffered = dc.Data as SeekBufferingStream;
+            if (buffered != null)
+                return (FtdiDeviceStream)buffered.PipedStream;
 
             return null;
         }
