@@ -22,7 +22,7 @@ namespace PrivoVik
 	public class DataChannel : IDataService, IWcfClientBinding, IDisposable
 	{
 		#region Member Variables
-		private ChannelFactory<IDataService> Channel;
+		private ChannelFactory<IDataService> Factory;
 		private Lazy<IDataService> _Client;
 		#endregion
 
@@ -33,7 +33,7 @@ namespace PrivoVik
 		{
 			get
 			{
-				_Client = ClientChannels.Usable(_Client, Channel, CreateClient);
+				_Client = ClientChannels.Usable(_Client, Factory, CreateClient);
 				return _Client.Value;
 			}
 		}
@@ -233,8 +233,8 @@ namespace PrivoVik
 		/// </summary>
 		public void Dispose()
 		{
-			if (Channel != null)
-				Channel.Abort();
+			if (Factory != null)
+				Factory.Abort();
 		}
 		#endregion
 
@@ -243,8 +243,8 @@ namespace PrivoVik
 		{
 			// The factory is stored in a field to keep it alive along with its channel, until
 			// Dispose or a fault ends both.
-			Channel = new ChannelFactory<IDataService>( BindingId );
-			return Channel.CreateChannel();
+			Factory = new ChannelFactory<IDataService>( BindingId );
+			return Factory.CreateChannel();
 		}
 		#endregion
 	}

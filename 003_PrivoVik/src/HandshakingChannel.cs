@@ -16,7 +16,7 @@ namespace PrivoVik
 	{
 		#region Member Variables
 		private Lazy<IHandshaking> _Client;
-		private ChannelFactory<IHandshaking> Channel;
+		private ChannelFactory<IHandshaking> Factory;
 		#endregion
 
 		#region Properties
@@ -26,7 +26,7 @@ namespace PrivoVik
 		{
 			get
 			{
-				_Client = ClientChannels.Usable(_Client, Channel, CreateClient);
+				_Client = ClientChannels.Usable(_Client, Factory, CreateClient);
 				return _Client.Value;
 			}
 		}
@@ -86,8 +86,8 @@ namespace PrivoVik
 		/// </summary>
 		public void Dispose()
 		{
-			if (Channel != null)
-				Channel.Abort();
+			if (Factory != null)
+				Factory.Abort();
 		}
 		#endregion
 
@@ -96,8 +96,8 @@ namespace PrivoVik
 		{
 			// The endpoint name is fixed and must match a client endpoint in the configuration
 			// file, or the first call fails.
-			Channel = new ChannelFactory<IHandshaking>( "BasicHttpBinding_IHandshaking" );
-			return Channel.CreateChannel();
+			Factory = new ChannelFactory<IHandshaking>( "BasicHttpBinding_IHandshaking" );
+			return Factory.CreateChannel();
 		}
 		#endregion
 	}

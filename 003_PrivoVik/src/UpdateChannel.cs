@@ -11,7 +11,7 @@ namespace PrivoVik
 	[PartCreationPolicy(CreationPolicy.NonShared), Export(typeof(IUpdate))]
 	public class UpdateChannel : IUpdate, IWcfClientBinding, IDisposable
 	{
-		private ChannelFactory<IUpdate> Channel;
+		private ChannelFactory<IUpdate> Factory;
 		private Lazy<IUpdate> _Client;
 
 		#region Properties
@@ -20,7 +20,7 @@ namespace PrivoVik
 		{
 			get
 			{
-				_Client = ClientChannels.Usable(_Client, Channel, CreateClient);
+				_Client = ClientChannels.Usable(_Client, Factory, CreateClient);
 				return _Client.Value;
 			}
 		}
@@ -107,8 +107,8 @@ namespace PrivoVik
 		/// </summary>
 		public void Dispose()
 		{
-			if (Channel != null)
-				Channel.Abort();
+			if (Factory != null)
+				Factory.Abort();
 		}
 		#endregion
 
@@ -117,8 +117,8 @@ namespace PrivoVik
 		{
 			// Called by Lazy, again after a fault; the factory is kept in a field along with the
 			// channel, until Dispose or a fault ends both.
-			Channel = new ChannelFactory<IUpdate>( BindingId );
-			return Channel.CreateChannel();
+			Factory = new ChannelFactory<IUpdate>( BindingId );
+			return Factory.CreateChannel();
 		}
 		#endregion
 	}

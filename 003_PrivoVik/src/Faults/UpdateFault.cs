@@ -45,7 +45,7 @@ namespace PrivoVik.Faults
 			// Example: "Outer. See inner exception for details" does not match because of the
 			// trailing words, while "Outer. See inner exception" becomes "Outer", giving "Outer,
 			// due to: Inner".
-			var stringJoin = string.Join( ", due to: ", exceptionStack.Select( n => regex.Replace( n.Message, "" ) ) );
+			var messages = string.Join( ", due to: ", exceptionStack.Select( n => regex.Replace( n.Message, "" ) ) );
 
 			// Collect the stack traces from each of the exceptions involved
 			string[] stackTraces = null;
@@ -58,7 +58,7 @@ namespace PrivoVik.Faults
 			// Show a message in the fault reason
 			var faultReason = new FaultReason( reason == null ? "See detail" : reason );
 
-			return new FaultException<UpdateFault>( new UpdateFault( stringJoin, stackTraces ), faultReason );
+			return new FaultException<UpdateFault>( new UpdateFault( messages, stackTraces ), faultReason );
 		}
 
 		/// <summary>
