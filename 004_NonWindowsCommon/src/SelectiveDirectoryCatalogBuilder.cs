@@ -31,12 +31,12 @@ namespace NonWindowsCommon
             foreach (string PossibleDll in System.IO.Directory.GetFiles(Path, IncludeMask))
             {
                 // Keep only the part after the last directory separator so masks test the bare file name.
-                string second = (PossibleDll.IndexOf(System.IO.Path.DirectorySeparatorChar) != -1) ? PossibleDll.Substring(PossibleDll.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1) : PossibleDll;
+                string fileName = (PossibleDll.IndexOf(System.IO.Path.DirectorySeparatorChar) != -1) ? PossibleDll.Substring(PossibleDll.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1) : PossibleDll;
 
-                if (IsExcluded(second) == false)
+                if (IsExcluded(fileName) == false)
                 {
                     // One catalog per file, using its name as the search pattern.
-                    functionalCatalogs.Add(new DirectoryCatalog(Path, second));
+                    functionalCatalogs.Add(new DirectoryCatalog(Path, fileName));
                 }
             }
 
