@@ -167,7 +167,7 @@ namespace FusionClient.Forms
               progressBar1.Style = System.Windows.Forms.ProgressBarStyle.Blocks;
 
               // The step 5 label only replaces this exact step 4 text, and only after the erase
-              // status has been seen. Changing either string on line 356 or here breaks the
+              // status has been seen. Changing either string in DoFormWork or here breaks the
               // switch.
               if (HasErasedExternalFlash && labelPrimaryStatus.Text == "Step 4 of 5: Clearing calibration") {
                 //move to the upload message after the delay
@@ -233,7 +233,7 @@ namespace FusionClient.Forms
                 connector.communicator.SendEncryptedS19File(ref ms);
             } else  if (IsFirmware) {
                 try {
-                    if (!connector.communicator.SendEncryptedBinFile(ref ms, 0x6000u, (byte)0x46)) {
+                    if (!connector.communicator.SendEncryptedBinFile(ref ms, 0x6000u, (byte)MiniAppCommands.FlashArea.Firmware)) {
                         throw new Exception("Unable to update firmware");
                     }
                 } catch (Exception ex) {
@@ -245,7 +245,7 @@ namespace FusionClient.Forms
                 }
             } else {
                 try {
-                    if (!connector.communicator.SendEncryptedBinFile(ref ms, 0u, (byte)0x43)) {
+                    if (!connector.communicator.SendEncryptedBinFile(ref ms, 0u, (byte)MiniAppCommands.FlashArea.Calibration)) {
                         throw new Exception("Unable to update calibration");
                     }
                 } catch (Exception ex) {
@@ -323,7 +323,7 @@ namespace FusionClient.Forms
 
                 progressBar2.Style = System.Windows.Forms.ProgressBarStyle.Marquee;
 
-                // create the hash-file worker thread
+                // create the prepare-for-upgrade worker thread
                 Thread thread = new Thread(delegate() {
                     connector.communicator.PrepareForSkuChange();
                 });

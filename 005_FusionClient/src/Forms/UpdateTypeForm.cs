@@ -20,12 +20,12 @@ namespace FusionClient.Forms
             timer1.Enabled = false;
             var dc = DeviceConnector.Instance();
             toolStripStatusLabelModel.Text = "Model: " + dc.communicator.GetPartNumber(false);
-            var ptl = DeviceConnector.Instance().communicator.GetProgrammedToLevel();
+            var level = DeviceConnector.Instance().communicator.GetProgrammedToLevel();
             // A negative level means the programmed level is unknown.
-            if(ptl < 0)
+            if(level < 0)
                 toolStripProgrammedLevel.Text = "Lvl: -";
             else
-                toolStripProgrammedLevel.Text = "Lvl: " + ptl;
+                toolStripProgrammedLevel.Text = "Lvl: " + level;
             toolStripStatusLabelBootloader.Text = "BL: " + dc.communicator.GetBootloaderVersionString();
             string fwv, calv;
             try
@@ -135,8 +135,7 @@ namespace FusionClient.Forms
 
         private void buttonUnlockUpgrades_Click(object sender, EventArgs e)
         {
-            var uu = new UnlockUpgradesForm();
-            uu.ShowDialog(this);
+            new UnlockUpgradesForm().ShowDialog(this);
         }
 
         private void UpdateForm_Load(object sender, EventArgs e)

@@ -177,7 +177,7 @@ namespace EdgeDeviceLibrary.Communicator
         }
 
         /// <summary>
-        /// Writes the file to the flash area whose byte is type (0x46 firmware, 0x43 calibration)
+        /// Writes the file to the flash area whose byte is type (FlashArea.Firmware or Calibration)
         /// from address; the calibration area is erased first. False when the device refused it.
         /// </summary>
         public bool SendEncryptedBinFile(ref MemoryStream ms, uint address, byte type)
