@@ -646,9 +646,9 @@ namespace USBAssembly
 
                 int lpOverlapped = 0;
 
-                bool srv1 = SLSNETAPI.SLS_W32_ReadFile(DeviceHandle, readData, (int)bufferSize, ref Bytes_Read, lpOverlapped);
+                bool succeeded = SLSNETAPI.SLS_W32_ReadFile(DeviceHandle, readData, (int)bufferSize, ref Bytes_Read, lpOverlapped);
 
-                if (!srv1)
+                if (!succeeded)
                 {
                     int iErrorStatus = Marshal.GetLastWin32Error();
 
@@ -1427,9 +1427,9 @@ namespace USBAssembly
 
                 int lpOverlapped = 0;
 
-                bool srv1 = SLSNETAPI.SLS_W32_WriteFile(DeviceHandle, buffer, (int)bufferLength, ref Bytes_Written, lpOverlapped);
+                bool succeeded = SLSNETAPI.SLS_W32_WriteFile(DeviceHandle, buffer, (int)bufferLength, ref Bytes_Written, lpOverlapped);
 
-                if (!srv1)
+                if (!succeeded)
                 {
                     int iErrorStatus = Marshal.GetLastWin32Error();
 
